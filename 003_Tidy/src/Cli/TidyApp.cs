@@ -1,0 +1,24 @@
+using Tidy.Contracts;
+
+namespace Tidy.Cli;
+
+internal static partial class TidyApp
+{
+    // A run that finished gives 0. A run that did not finish gives 5, a cancelled run gives
+    // 130, and a run whose journal failed gives 6. Any other status is a refusal: a refusal
+    // that kept the run from starting gives 3, and every other refusal gives 4.
+    internal static int ExitCodeFor(RunStatus status, RejectionReason? rejection) => status switch
+    {
+        RunStatus.Completed or RunStatus.CompletedWithProblems => ExitCodes.Success,
+        RunStatus.Partial => ExitCodes.Partial,
+        RunStatus.Cancelled => ExitCodes.Cancelled,
+        RunStatus.RecoveryFailed => ExitCodes.JournalFailed,
+        _ => rejection switch
+        {
+            RejectionReason.CouldNotAcquireLock or RejectionReason.DestinationRootConflict or
+            RejectionReason.DestinationsConflict or RejectionReason.JournalProgressAmbiguous =>
+                ExitCodes.CouldNotStart,
+            _ => ExitCodes.Refused,
+        },
+    };
+}
