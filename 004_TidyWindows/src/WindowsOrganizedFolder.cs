@@ -30,8 +30,8 @@ namespace Tidy.Windows;
 internal sealed class WindowsOrganizedFolder : IOrganizedFolder
 {
     /// <summary>List the folder, pass through it and read its attributes.</summary>
-    private const uint FolderAccessRights = NtFile.ReadAttributes | NtFile.Traverse
-        | NtFile.ListDirectory;
+    private const uint FolderAccessRights = Ntdll.FileReadAttributes | Ntdll.FileTraverse
+        | Ntdll.FileListDirectory;
 
     /// <summary>
     /// Returned whenever no names could be gathered. It is case-insensitive like the real name
@@ -81,9 +81,9 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
     /// Read-only use lets other programs read and write the subfolders; otherwise
     /// deleting them is shared as well.
     /// </summary>
-    private uint FolderShare => _access == FolderAccess.ReadOnly
-        ? NtFile.ShareRead | NtFile.ShareWrite
-        : NtFile.ShareRead | NtFile.ShareWrite | NtFile.ShareDelete;
+    private uint FolderShare => _access == FolderAccess.Read
+        ? Ntdll.FileShareRead | Ntdll.FileShareWrite
+        : Ntdll.FileShareRead | Ntdll.FileShareWrite | Ntdll.FileShareDelete;
 
     /// <summary>
     /// Supplies the path and volume serial number that Move and Verify compare against.
@@ -101,7 +101,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
             cancellationToken))
         {
             return new EntryListing([], TooMany: false,
-                status == ErrorAccessDenied ? FolderStatus.AccessDenied : FolderStatus.ListFailed,
+                status == ErrorAccessDenied ? FolderStatus.AccessDenied : FolderStatus.Failed,
                 status == ErrorAccessDenied
                     ? "Windows denied permission to list the folder."
                     : "The folder could not be listed: " + Marshal.GetPInvokeErrorMessage(status));
@@ -145,19 +145,19 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
         };
         // Only regular files are reopened. Directories, reparse points and cloud entries keep
         // their enumeration data and get no Identity.
-        if (entry.Kind != EntryKind.RegularFile)
+        if (entry.Kind != EntryKind.File)
         {
             return entry;
         }
 
         // A stored name holding a slash, backslash, colon or NUL would be read as a path or stream
         // rather than a single entry when opened relative to the root, so the entry is marked
-        // Unsupported before any open.
+        // Unknown before any open.
         if (listed.Name.AsSpan().IndexOfAny("\\/:\0") >= 0)
         {
             return entry with
             {
-                Kind = EntryKind.Unsupported,
+                Kind = EntryKind.Unknown,
                 Detail = "The entry's stored name is not a valid file name.",
             };
         }
@@ -165,13 +165,13 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
         // Opened with read-attributes only and full sharing, so examining the file neither blocks
         // nor is blocked by programs that have it open. OpenReparsePoint keeps a link from being
         // followed, and NonDirectoryFile fails the open if a folder took the name.
-        int opened = Ntdll.Open(_root, listed.Name, NtFile.ReadAttributes,
-            NtFile.ShareRead | NtFile.ShareWrite | NtFile.ShareDelete,
-            NtFile.Open, NtFile.OpenReparsePoint | NtFile.NonDirectoryFile,
+        int opened = Ntdll.Open(_root, listed.Name, Ntdll.FileReadAttributes,
+            Ntdll.FileShareRead | Ntdll.FileShareWrite | Ntdll.FileShareDelete,
+            Ntdll.FileOpen, Ntdll.FileOpenReparsePoint | Ntdll.FileNonDirectoryFile,
             out var handle, out _);
         using (handle)
         {
-            if (opened < NtStatus.Success)
+            if (opened < Ntdll.StatusSuccess)
             {
                 // The entry keeps the enumeration's kind and data but gets no Identity, so nothing
                 // later can prove it matches.
@@ -196,7 +196,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
                 SizeBytes = facts.Size,
                 LastWriteUtc = facts.LastWriteUtc,
                 CreatedUtc = facts.CreatedUtc,
-                Identity = kind == EntryKind.RegularFile && !facts.DeletePending
+                Identity = kind == EntryKind.File && !facts.DeletePending
                     ? facts.Identity
                     : null,
             };
@@ -211,22 +211,22 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
     {
         // The reparse check comes first because a junction also carries the directory attribute
         // and must not be treated as a plain directory.
-        if ((attributes & NtFile.AttributeReparsePoint) != 0)
+        if ((attributes & Ntdll.FileAttributeReparsePoint) != 0)
         {
             return Handles.KindOfReparsePoint(reparseTag);
         }
 
-        if ((attributes & NtFile.AttributeDirectory) != 0)
+        if ((attributes & Ntdll.FileAttributeDirectory) != 0)
         {
-            return EntryKind.Directory;
+            return EntryKind.Folder;
         }
 
-        return Handles.IsCloudOrOffline(attributes) ? EntryKind.Cloud : EntryKind.RegularFile;
+        return Handles.IsCloudOrOffline(attributes) ? EntryKind.CloudPlaceholder : EntryKind.File;
     }
 
     public SubfolderInfo InspectSubfolder(string name, int limit, CancellationToken cancellationToken)
     {
-        // create is false, so inspecting never makes a folder. A Missing or Unfriendly state is
+        // create is false, so inspecting never makes a folder. A Missing or Unsafe state is
         // passed straight to the caller with the name as given.
         var (folder, state, detail) = OpenSubfolder(name, create: false, out _);
         if (folder is null)
@@ -239,11 +239,11 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
         string actual = Handles.StoredName(folder) ?? name;
         var names = new List<Handles.ListedEntry>();
         // A listing that stops at the limit counts as inaccessible. A partial name set could miss
-        // a collision, so only a complete listing yields Ready.
+        // a collision, so only a complete listing yields Folder.
         if (!Handles.List(folder, limit, names, out bool tooMany, out int status,
             cancellationToken) || tooMany)
         {
-            return new SubfolderInfo(SubfolderState.Inaccessible, actual, EmptyNames,
+            return new SubfolderInfo(SubfolderState.Unavailable, actual, EmptyNames,
                 tooMany
                     ? $"The {DisplayText.Escape(actual, 100)} folder holds too many "
                         + "entries for Tidy to check every name for collisions."
@@ -255,7 +255,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
         // "a.txt".
         var existing = new HashSet<string>(from entry in names select entry.Name,
             StringComparer.OrdinalIgnoreCase);
-        return new SubfolderInfo(SubfolderState.Ready, actual, existing, null);
+        return new SubfolderInfo(SubfolderState.Folder, actual, existing, null);
     }
 
     public AccessCheck CheckMoveAccess(string name)
@@ -268,14 +268,14 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
 
         // The same rights a move needs from the file itself - deleting it under its
         // old name and reading it - so a file it could not move later is caught now.
-        const uint FileAccess = NtFile.Delete | NtFile.ReadAttributes;
+        const uint FileAccess = Ntdll.Delete | Ntdll.FileReadAttributes;
 
         // Asks for delete and read-attributes, the rights Move later uses, while sharing
         // everything. The probe therefore fails only where permissions or another program's share
         // mode would also stop the move.
         int opened = Ntdll.Open(_root, name, FileAccess,
-            NtFile.ShareRead | NtFile.ShareWrite | NtFile.ShareDelete, NtFile.Open,
-            NtFile.OpenReparsePoint | NtFile.NonDirectoryFile, out var handle, out _);
+            Ntdll.FileShareRead | Ntdll.FileShareWrite | Ntdll.FileShareDelete, Ntdll.FileOpen,
+            Ntdll.FileOpenReparsePoint | Ntdll.FileNonDirectoryFile, out var handle, out _);
         // The handle is used only for its open status, so it is released at once, whether or not
         // the open succeeded.
         handle.Dispose();
@@ -284,16 +284,16 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
         // named here becomes Failed with Windows' message.
         return opened switch
         {
-            >= NtStatus.Success => new AccessCheck(AccessCheckStatus.Available, null),
-            NtStatus.AccessDenied or NtStatus.CannotDelete =>
-                new AccessCheck(AccessCheckStatus.Unavailable,
+            >= Ntdll.StatusSuccess => new AccessCheck(AccessCheckStatus.Ok, null),
+            Ntdll.StatusAccessDenied or Ntdll.StatusCannotDelete =>
+                new AccessCheck(AccessCheckStatus.AccessDenied,
                     "Windows denies the permission needed to move this file."),
-            NtStatus.SharingViolation or NtStatus.FileLockConflict =>
-                new AccessCheck(AccessCheckStatus.LockedByAnotherProgram,
+            Ntdll.StatusSharingViolation or Ntdll.StatusFileLockConflict =>
+                new AccessCheck(AccessCheckStatus.InUse,
                     "Another program has the file open. If it still does when the plan is "
                     + "applied, the file will not be moved."),
-            NtStatus.ObjectNameNotFound or NtStatus.ObjectPathNotFound
-                or NtStatus.DeletePending or NtStatus.FileDeleted =>
+            Ntdll.StatusObjectNameNotFound or Ntdll.StatusObjectPathNotFound
+                or Ntdll.StatusDeletePending or Ntdll.StatusFileDeleted =>
                 new AccessCheck(AccessCheckStatus.Missing, null),
             _ => new AccessCheck(AccessCheckStatus.Failed,
                 "The file could not be examined: " + Message(opened)),
@@ -308,7 +308,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
             {
                 Ok = false,
                 ActualName = name,
-                Problem = TidyProblem.PrefixFolderCollision,
+                Problem = TidyProblem.TargetFolderUnsafe,
                 Detail = "The destination folder's name is not a single, ordinary folder name.",
             };
         }
@@ -322,9 +322,9 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
             {
                 Ok = false,
                 ActualName = name,
-                Problem = state == SubfolderState.Unfriendly
-                    ? TidyProblem.PrefixFolderCollision
-                    : TidyProblem.SelectedFolderChanged,
+                Problem = state == SubfolderState.Unsafe
+                    ? TidyProblem.TargetFolderUnsafe
+                    : TidyProblem.TargetFolderUnavailable,
                 Detail = detail,
             };
         }
@@ -348,14 +348,14 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
         // target folder before renaming into it.
         if (_subfolders.TryGetValue(name, out var cached))
         {
-            return (cached, SubfolderState.Ready, null);
+            return (cached, SubfolderState.Folder, null);
         }
 
         // Checked after the cache lookup because the cache only ever holds names that passed this
         // test.
         if (!NamePolicy.IsSafeComponent(name))
         {
-            return (null, SubfolderState.Unfriendly,
+            return (null, SubfolderState.Unsafe,
                 "The folder's name is not a single, ordinary folder name.");
         }
 
@@ -363,30 +363,30 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
         // RootDirectory is the organised folder, so Windows resolves the name inside
         // it and never parses an absolute path for this volume.
         int status = Ntdll.Open(_root, name, FolderAccessRights, FolderShare,
-            create ? NtFile.OpenIf : NtFile.Open, NtFile.OpenReparsePoint | NtFile.DirectoryFile,
+            create ? Ntdll.FileOpenIf : Ntdll.FileOpen, Ntdll.FileOpenReparsePoint | Ntdll.FileDirectoryFile,
             out var folder, out created);
         // On failure the returned handle is still disposed. Not-found becomes Missing, a file in
-        // the way becomes Unfriendly, and anything else becomes Inaccessible.
-        if (status < NtStatus.Success)
+        // the way becomes Unsafe, and anything else becomes Unavailable.
+        if (status < Ntdll.StatusSuccess)
         {
             folder.Dispose();
             string detail = status switch
             {
-                NtStatus.ObjectPathNotFound or NtStatus.ObjectNameNotFound =>
+                Ntdll.StatusObjectPathNotFound or Ntdll.StatusObjectNameNotFound =>
                     $"There is no {quoted} folder.",
-                NtStatus.NotADirectory => $"A file named {quoted} is where the folder would "
+                Ntdll.StatusNotADirectory => $"A file named {quoted} is where the folder would "
                     + "be, so nothing will be moved there.",
-                NtStatus.AccessDenied => $"Windows denied access to the {quoted} folder.",
-                NtStatus.SharingViolation => $"Another program is using the {quoted} folder in a "
+                Ntdll.StatusAccessDenied => $"Windows denied access to the {quoted} folder.",
+                Ntdll.StatusSharingViolation => $"Another program is using the {quoted} folder in a "
                     + "way that prevents Tidy from using it.",
-                NtStatus.DeletePending => $"The {quoted} folder is being deleted.",
+                Ntdll.StatusDeletePending => $"The {quoted} folder is being deleted.",
                 _ => $"The {quoted} folder could not be opened: " + Message(status),
             };
             SubfolderState failed = status switch
             {
-                NtStatus.ObjectPathNotFound or NtStatus.ObjectNameNotFound => SubfolderState.Missing,
-                NtStatus.NotADirectory => SubfolderState.Unfriendly,
-                _ => SubfolderState.Inaccessible,
+                Ntdll.StatusObjectPathNotFound or Ntdll.StatusObjectNameNotFound => SubfolderState.Missing,
+                Ntdll.StatusNotADirectory => SubfolderState.Unsafe,
+                _ => SubfolderState.Unavailable,
             };
             return (null, failed, detail);
         }
@@ -402,7 +402,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
             // folder creation for a handle that was rejected and closed.
             created = false;
             bool linked = facts is { IsReparsePoint: true };
-            return (null, SubfolderState.Unfriendly, linked
+            return (null, SubfolderState.Unsafe, linked
                 ? $"{quoted} is a link, junction or cloud folder rather than a regular folder, " +
                     "so nothing will be moved into it."
                 : $"{quoted} could not be confirmed to be a regular folder, so nothing will be " +
@@ -412,7 +412,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
         // Stored only after the directory and non-reparse checks pass, so every cached handle was
         // a real folder when it was opened.
         _subfolders[name] = folder;
-        return (folder, SubfolderState.Ready, null);
+        return (folder, SubfolderState.Folder, null);
     }
 
     /// <summary>
@@ -420,7 +420,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
     /// are stored relative to the organised folder; there are no paths to escape.
     /// </summary>
     private (SafeFileHandle? Folder, SubfolderState State, string? Detail) FolderOf(string? name) =>
-        name is null ? (_root, SubfolderState.Ready, null)
+        name is null ? (_root, SubfolderState.Folder, null)
             : OpenSubfolder(name, create: false, out _);
 
     public MoveAttempt Move(EntryLocation source, EntryLocation target,
@@ -432,7 +432,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
 
         if (!NamePolicy.IsSafeComponent(source.Name) || !NamePolicy.IsSafeComponent(target.Name))
         {
-            return MoveAttempt.Failed(TidyProblem.InvalidName,
+            return MoveAttempt.Failed(TidyProblem.Failed,
                 "The name is not a single, ordinary file name, so nothing was moved.");
         }
 
@@ -442,7 +442,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
         var (sourceFolder, sourceState, sourceDetail) = FolderOf(source.Folder);
         if (sourceFolder is null)
         {
-            return MoveAttempt.Failed(TidyProblem.SourceMissing,
+            return MoveAttempt.Failed(TidyProblem.FileMissing,
                 sourceState != SubfolderState.Missing
                     ? $"The {DisplayText.Escape(source.Folder!, 100)} folder is no longer " +
                         "a regular folder Tidy can use."
@@ -455,21 +455,21 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
         var (targetFolder, targetState, targetDetail) = FolderOf(target.Folder);
         if (targetFolder is null)
         {
-            return MoveAttempt.Failed(targetState == SubfolderState.Unfriendly
-                ? TidyProblem.PrefixFolderCollision : TidyProblem.SelectedFolderChanged,
+            return MoveAttempt.Failed(targetState == SubfolderState.Unsafe
+                ? TidyProblem.TargetFolderUnsafe : TidyProblem.TargetFolderUnavailable,
                 targetDetail ?? "The target folder cannot be used.");
         }
 
         // Re-open the file by its stored name on the source folder's open object,
         // prove it is the one recorded, then rename that very handle.
         int status = Ntdll.Open(sourceFolder, source.Name,
-            NtFile.Delete | NtFile.ReadAttributes,
-            NtFile.ShareRead,
-            NtFile.Open, NtFile.OpenReparsePoint | NtFile.NonDirectoryFile,
+            Ntdll.Delete | Ntdll.FileReadAttributes,
+            Ntdll.FileShareRead,
+            Ntdll.FileOpen, Ntdll.FileOpenReparsePoint | Ntdll.FileNonDirectoryFile,
             out var file, out _);
         using (file)
         {
-            if (status < NtStatus.Success)
+            if (status < Ntdll.StatusSuccess)
             {
                 file.Dispose();
                 return OpenFailure(status);
@@ -480,27 +480,27 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
             // them pass.
             if (Handles.Read(file) is not { } current)
             {
-                return MoveAttempt.Failed(TidyProblem.InvalidName,
+                return MoveAttempt.Failed(TidyProblem.Failed,
                     "Windows could not report the file's identity, so it was not moved.");
             }
 
             if (current.IsReparsePoint || current.IsDirectory)
             {
-                return MoveAttempt.Failed(TidyProblem.SpecialEntry,
+                return MoveAttempt.Failed(TidyProblem.UnsupportedEntry,
                     "The name now belongs to a link or another special entry, which Tidy does not move.");
             }
 
             // A system file is never moved. A hidden file is moved only when allowHidden is true.
-            if ((current.Attributes & NtFile.AttributeSystem) != 0
-                || (!allowHidden && (current.Attributes & NtFile.AttributeHidden) != 0))
+            if ((current.Attributes & Ntdll.FileAttributeSystem) != 0
+                || (!allowHidden && (current.Attributes & Ntdll.FileAttributeHidden) != 0))
             {
-                return MoveAttempt.Failed(TidyProblem.SpecialEntry,
+                return MoveAttempt.Failed(TidyProblem.UnsupportedEntry,
                     "The file is now marked as a system or hidden file, so it was not moved.");
             }
 
             if (current.DeletePending)
             {
-                return MoveAttempt.Failed(TidyProblem.SourceMissing,
+                return MoveAttempt.Failed(TidyProblem.FileMissing,
                     "The file is being deleted.");
             }
 
@@ -521,7 +521,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
             if (!string.Equals(current.VolumeSerialNumber, Root.VolumeSerialNumber,
                 StringComparison.Ordinal))
             {
-                return MoveAttempt.Failed(TidyProblem.CrossVolume,
+                return MoveAttempt.Failed(TidyProblem.NotSameVolume,
                     "The file is on a different volume from the organised folder, so it was not moved.");
             }
 
@@ -531,7 +531,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
             // is asking to put it.
             if (Handles.Read(targetFolder) is not { IsDirectory: true, IsReparsePoint: false })
             {
-                return MoveAttempt.Failed(TidyProblem.PrefixFolderCollision,
+                return MoveAttempt.Failed(TidyProblem.TargetFolderUnsafe,
                     "The target folder is no longer a regular folder, so nothing was moved into it.");
             }
 
@@ -539,7 +539,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
             // replaces an entry. A name already present fails with a collision, which
             // RenameFailure reports as TargetExists.
             status = Ntdll.RenameNoReplace(file, targetFolder, target.Name);
-            if (status < NtStatus.Success)
+            if (status < Ntdll.StatusSuccess)
             {
                 return RenameFailure(status, target.Name);
             }
@@ -591,12 +591,12 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
 
         // The file is not where Tidy asked for: put it back under the name it had
         // while its handle is still open.
-        if (Ntdll.RenameNoReplace(file, from, sourceName) >= NtStatus.Success)
+        if (Ntdll.RenameNoReplace(file, from, sourceName) >= Ntdll.StatusSuccess)
         {
             // The flush result is ignored here because the attempt is reported as failed either
             // way.
             FlushFolder(from);
-            return MoveAttempt.Failed(TidyProblem.PrefixFolderCollision,
+            return MoveAttempt.Failed(TidyProblem.TargetFolderUnsafe,
                 "The target folder led somewhere other than expected, so the file was put "
                     + "straight back where it was.");
         }
@@ -612,7 +612,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
         return new MoveAttempt
         {
             Moved = true,
-            Problem = TidyProblem.PrefixFolderCollision,
+            Problem = TidyProblem.TargetFolderUnsafe,
             FinalPath = actual,
             Detail = detail,
         };
@@ -626,15 +626,15 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
     {
         // Flushing a directory needs a handle that may add files to it.
         int status = Ntdll.Open(folder, string.Empty,
-            NtFile.AddFile,
-            NtFile.ShareRead | NtFile.ShareWrite | NtFile.ShareDelete,
-            NtFile.Open, NtFile.OpenReparsePoint | NtFile.DirectoryFile,
+            Ntdll.FileAddFile,
+            Ntdll.FileShareRead | Ntdll.FileShareWrite | Ntdll.FileShareDelete,
+            Ntdll.FileOpen, Ntdll.FileOpenReparsePoint | Ntdll.FileDirectoryFile,
             out var folderHandle, out _);
         using (folderHandle)
         {
             // False if either the reopen or the flush fails. The temporary handle is always
             // closed.
-            return status >= NtStatus.Success && Kernel32.FlushFileBuffers(folderHandle);
+            return status >= Ntdll.StatusSuccess && Kernel32.FlushFileBuffers(folderHandle);
         }
     }
 
@@ -644,7 +644,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
 
         if (!NamePolicy.IsSafeComponent(location.Name))
         {
-            return new LocateResult(LocateStatus.NotAccessible,
+            return new LocateResult(LocateStatus.Unknown,
                 "The name is not a single, ordinary file name.");
         }
 
@@ -654,49 +654,49 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
         if (folder is null)
         {
             return state != SubfolderState.Missing
-                ? new LocateResult(LocateStatus.NotAccessible, detail)
+                ? new LocateResult(LocateStatus.Unknown, detail)
                 : new LocateResult(LocateStatus.Missing, null);
         }
 
         // NonDirectoryFile is left off, so a folder that took the name still opens and is reported
         // as Changed rather than as an open failure.
-        int opened = Ntdll.Open(folder, location.Name, NtFile.ReadAttributes,
-            NtFile.ShareRead | NtFile.ShareWrite | NtFile.ShareDelete,
-            NtFile.Open, NtFile.OpenReparsePoint,
+        int opened = Ntdll.Open(folder, location.Name, Ntdll.FileReadAttributes,
+            Ntdll.FileShareRead | Ntdll.FileShareWrite | Ntdll.FileShareDelete,
+            Ntdll.FileOpen, Ntdll.FileOpenReparsePoint,
             out var handle, out _);
         using (handle)
         {
             // A file being deleted counts as missing, as in CheckMoveAccess and OpenFailure.
-            bool absent = opened is NtStatus.ObjectPathNotFound or NtStatus.ObjectNameNotFound
-                or NtStatus.DeletePending or NtStatus.FileDeleted;
+            bool absent = opened is Ntdll.StatusObjectPathNotFound or Ntdll.StatusObjectNameNotFound
+                or Ntdll.StatusDeletePending or Ntdll.StatusFileDeleted;
             if (absent)
             {
                 return new LocateResult(LocateStatus.Missing, null);
             }
 
-            if (opened < NtStatus.Success)
+            if (opened < Ntdll.StatusSuccess)
             {
-                return new LocateResult(LocateStatus.NotAccessible, Message(opened));
+                return new LocateResult(LocateStatus.Unknown, Message(opened));
             }
 
             if (Handles.Read(handle) is not { } facts)
             {
-                return new LocateResult(LocateStatus.NotAccessible,
+                return new LocateResult(LocateStatus.Unknown,
                     "Windows could not report the entry's identity.");
             }
 
             if (facts.IsDirectory || facts.IsReparsePoint)
             {
-                return new LocateResult(LocateStatus.Changed, null);
+                return new LocateResult(LocateStatus.OtherFile, null);
             }
 
-            // Matching gives Matches. When the identities differ, the out flag separates a
-            // modified file (Modified) from a different file under the name (Changed).
+            // Matching gives Same. When the identities differ, the out flag separates a
+            // modified file (Changed) from a different file under the name (OtherFile).
             return Handles.Matches(facts, expected, out bool sizeModified)
-                ? new LocateResult(LocateStatus.Matches, null)
+                ? new LocateResult(LocateStatus.Same, null)
                 : sizeModified
-                    ? new LocateResult(LocateStatus.Modified, null)
-                    : new LocateResult(LocateStatus.Changed, null);
+                    ? new LocateResult(LocateStatus.Changed, null)
+                    : new LocateResult(LocateStatus.OtherFile, null);
         }
     }
 
@@ -704,7 +704,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
     {
         if (!NamePolicy.IsSafeComponent(name))
         {
-            return new FolderRemoval(FolderRemovalStatus.NotAccessible,
+            return new FolderRemoval(FolderRemovalStatus.Failed,
                 "The folder's name is not a single, ordinary folder name.");
         }
 
@@ -716,22 +716,22 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
 
         // Opened afresh with delete access. The cached handle lacks it.
         int opened = Ntdll.Open(_root, name,
-            NtFile.Delete | NtFile.ReadAttributes,
-            NtFile.ShareRead | NtFile.ShareWrite | NtFile.ShareDelete,
-            NtFile.Open, NtFile.OpenReparsePoint | NtFile.DirectoryFile, out var folder, out _);
+            Ntdll.Delete | Ntdll.FileReadAttributes,
+            Ntdll.FileShareRead | Ntdll.FileShareWrite | Ntdll.FileShareDelete,
+            Ntdll.FileOpen, Ntdll.FileOpenReparsePoint | Ntdll.FileDirectoryFile, out var folder, out _);
         using (folder)
         {
             // Only not-found counts as already gone. A folder pending deletion falls through to
-            // NotAccessible with Windows' message.
-            bool gone = opened is NtStatus.ObjectPathNotFound or NtStatus.ObjectNameNotFound;
+            // Failed with Windows' message.
+            bool gone = opened is Ntdll.StatusObjectPathNotFound or Ntdll.StatusObjectNameNotFound;
             if (gone)
             {
-                return new FolderRemoval(FolderRemovalStatus.AlreadyGone, null);
+                return new FolderRemoval(FolderRemovalStatus.Missing, null);
             }
 
-            if (opened < NtStatus.Success)
+            if (opened < Ntdll.StatusSuccess)
             {
-                return new FolderRemoval(FolderRemovalStatus.NotAccessible, Message(opened));
+                return new FolderRemoval(FolderRemovalStatus.Failed, Message(opened));
             }
 
             // It must still be the folder the operation made - not a reparse point,
@@ -740,7 +740,7 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
                 || facts.IsReparsePoint
                 || !string.Equals(facts.FileId, expectedFolderId, StringComparison.Ordinal))
             {
-                return new FolderRemoval(FolderRemovalStatus.Changed, null);
+                return new FolderRemoval(FolderRemovalStatus.Different, null);
             }
 
             // Windows refuses to mark a folder that still has entries, which becomes NotEmpty. An
@@ -748,35 +748,35 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
             opened = Ntdll.MarkForDeletion(folder);
             return opened switch
             {
-                >= NtStatus.Success => new FolderRemoval(FolderRemovalStatus.Removed, null),
-                NtStatus.DirectoryNotEmpty => new FolderRemoval(FolderRemovalStatus.NotEmpty, null),
-                _ => new FolderRemoval(FolderRemovalStatus.NotAccessible, Message(opened)),
+                >= Ntdll.StatusSuccess => new FolderRemoval(FolderRemovalStatus.Removed, null),
+                Ntdll.StatusDirectoryNotEmpty => new FolderRemoval(FolderRemovalStatus.NotEmpty, null),
+                _ => new FolderRemoval(FolderRemovalStatus.Failed, Message(opened)),
             };
         }
     }
 
     /// <summary>
-    /// Maps the status of the file reopen in Move. Any status not listed becomes InvalidName with
+    /// Maps the status of the file reopen in Move. Any status not listed becomes Failed with
     /// Windows' message.
     /// </summary>
     private static MoveAttempt OpenFailure(int status)
     {
         return status switch
         {
-            NtStatus.ObjectNameNotFound or NtStatus.ObjectPathNotFound
-                or NtStatus.DeletePending or NtStatus.FileDeleted =>
-                MoveAttempt.Failed(TidyProblem.SourceMissing,
+            Ntdll.StatusObjectNameNotFound or Ntdll.StatusObjectPathNotFound
+                or Ntdll.StatusDeletePending or Ntdll.StatusFileDeleted =>
+                MoveAttempt.Failed(TidyProblem.FileMissing,
                     "The file is no longer where Tidy expects it."),
-            NtStatus.FileIsADirectory =>
-                MoveAttempt.Failed(TidyProblem.SpecialEntry,
+            Ntdll.StatusFileIsADirectory =>
+                MoveAttempt.Failed(TidyProblem.UnsupportedEntry,
                     "A folder now has the file's name, so nothing was moved."),
-            NtStatus.SharingViolation or NtStatus.FileLockConflict =>
-                MoveAttempt.Failed(TidyProblem.FileBusy,
+            Ntdll.StatusSharingViolation or Ntdll.StatusFileLockConflict =>
+                MoveAttempt.Failed(TidyProblem.FileInUse,
                     "Another program has the file open, so it was not moved."),
-            NtStatus.AccessDenied or NtStatus.CannotDelete =>
-                MoveAttempt.Failed(TidyProblem.PermissionDenied,
+            Ntdll.StatusAccessDenied or Ntdll.StatusCannotDelete =>
+                MoveAttempt.Failed(TidyProblem.AccessDenied,
                     "Windows denied the permission needed to move the file."),
-            _ => MoveAttempt.Failed(TidyProblem.InvalidName,
+            _ => MoveAttempt.Failed(TidyProblem.Failed,
                 "The file could not be opened: " + Message(status)),
         };
     }
@@ -787,23 +787,23 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
         // there.
         return status switch
         {
-            NtStatus.ObjectNameCollision =>
+            Ntdll.StatusObjectNameCollision =>
                 MoveAttempt.Failed(TidyProblem.TargetExists,
                     $"Something named {DisplayText.Escape(targetName, 200)} is already " +
                         "at the target. Nothing was overwritten."),
-            NtStatus.AccessDenied or NtStatus.CannotDelete =>
-                MoveAttempt.Failed(TidyProblem.PermissionDenied,
+            Ntdll.StatusAccessDenied or Ntdll.StatusCannotDelete =>
+                MoveAttempt.Failed(TidyProblem.AccessDenied,
                     "Windows denied the permission needed to move the file into the target folder."),
-            NtStatus.SharingViolation or NtStatus.FileLockConflict =>
-                MoveAttempt.Failed(TidyProblem.FileBusy,
+            Ntdll.StatusSharingViolation or Ntdll.StatusFileLockConflict =>
+                MoveAttempt.Failed(TidyProblem.FileInUse,
                     "Another program is using the file or the target folder, so the file was not moved."),
-            NtStatus.NotSameDevice =>
-                MoveAttempt.Failed(TidyProblem.CrossVolume,
+            Ntdll.StatusNotSameDevice =>
+                MoveAttempt.Failed(TidyProblem.NotSameVolume,
                     "The target is on a different volume, so the file was not moved."),
-            NtStatus.DeletePending =>
-                MoveAttempt.Failed(TidyProblem.SelectedFolderChanged,
+            Ntdll.StatusDeletePending =>
+                MoveAttempt.Failed(TidyProblem.TargetFolderUnavailable,
                     "An entry with the target name is being deleted, so the file was not moved. Try again shortly."),
-            _ => MoveAttempt.Failed(TidyProblem.InvalidName,
+            _ => MoveAttempt.Failed(TidyProblem.Failed,
                 "Windows could not move the file: " + Message(status)),
         };
     }

@@ -1,7 +1,7 @@
 /*
  * Holds the state rebuilt from a journal for one planned move: what applying it recorded, and the
  * latest undo outcome with its problem and detail. The derived flags combine the two outcomes.
- * Moved or AlreadyPresent counts as success in either direction, so a file is in place only when
+ * Succeeded or ReconciledMoved counts as success in either direction, so a file is in place only when
  * applied and not undone. Interrupted on either side marks the on-disk result as unknown.
  */
 using Tidy.Contracts;
@@ -52,12 +52,12 @@ internal sealed class EntryState
     /// <summary>
     /// Gets a value indicating whether the file was recorded to have reached its destination at some point.
     /// </summary>
-    internal bool WasMoved => Apply is MoveState.Moved or MoveState.AlreadyPresent;
+    internal bool WasMoved => Apply is MoveState.Succeeded or MoveState.ReconciledMoved;
 
     /// <summary>
     /// Gets a value indicating whether the file is recorded to have been put back afterwards.
     /// </summary>
-    internal bool IsUndone => Undo is MoveState.Moved or MoveState.AlreadyPresent;
+    internal bool IsUndone => Undo is MoveState.Succeeded or MoveState.ReconciledMoved;
 
     /// <summary>
     /// Gets a value indicating whether the file is recorded to still be at its destination, un-undone.

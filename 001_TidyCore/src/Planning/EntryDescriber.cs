@@ -30,7 +30,7 @@ internal static class EntryDescriber
     {
         // Only regular files are classified; every other kind carries a null classification, as
         // well as a null size and identity below.
-        var classification = entry.Kind == EntryKind.RegularFile ? ClassificationRules.Classify(entry.Name) : null;
+        var classification = entry.Kind == EntryKind.File ? ClassificationRules.Classify(entry.Name) : null;
         // The skip decision is made from the raw entry, not from the record being built, so the
         // two must read the same attribute bits.
         var (skip, detail) = Skip(entry, classification, options);
@@ -40,14 +40,14 @@ internal static class EntryDescriber
             Name = entry.Name,
             Path = Paths.Join(root.Path, entry.Name),
             Kind = entry.Kind,
-            SizeBytes = entry.Kind == EntryKind.RegularFile ? entry.SizeBytes : null,
+            SizeBytes = entry.Kind == EntryKind.File ? entry.SizeBytes : null,
             LastWriteUtc = entry.LastWriteUtc,
             CreatedUtc = entry.CreatedUtc,
             Attributes = entry.Attributes,
             IsHidden = (entry.Attributes & Hidden) != 0,
             IsSystem = (entry.Attributes & System) != 0,
             IsReadOnly = (entry.Attributes & ReadOnly) != 0,
-            Identity = entry.Kind == EntryKind.RegularFile ? entry.Identity : null,
+            Identity = entry.Kind == EntryKind.File ? entry.Identity : null,
             Classification = classification,
             SkipReason = skip,
             Detail = detail
@@ -65,53 +65,53 @@ internal static class EntryDescriber
         // and options are never examined for it.
         switch (entry.Kind)
         {
-            case EntryKind.Directory:
+            case EntryKind.Folder:
                 // A folder whose name matches one of Tidy's category folders gets a message that
                 // names that category.
-                return (SkipReason.DirectoryNotEntered,
+                return (SkipReason.Folder,
                         ClassificationRules.CategoryOfFolder(entry.Name) is { } category
                             ? $"This is Tidy's {ClassificationRules.FolderName(category)} folder. Folders are not entered or moved."
                             : "Folders are not entered or moved.");
 
-            case EntryKind.Symlink:
+            case EntryKind.SymbolicLink:
             case EntryKind.Junction:
-                return (SkipReason.SpecialEntryExcluded,
+                return (SkipReason.Link,
                         "Links are not followed or moved, so nothing outside this folder can be affected.");
 
-            case EntryKind.Placeholder:
-                return (SkipReason.CloudPlaceholder,
+            case EntryKind.CloudPlaceholder:
+                return (SkipReason.CloudFile,
                         "This is a cloud file managed by its sync provider; Tidy leaves it where it is.");
 
             case EntryKind.OtherReparsePoint:
-                return (SkipReason.ReparsePointExcluded,
+                return (SkipReason.ReparsePoint,
                         "This entry is a special file-system object (a reparse point) that Tidy does not move.");
 
             // The listing's own detail is preferred when present; otherwise a generic message is
             // used.
-            case EntryKind.Inaccessible:
+            case EntryKind.Unknown:
                 // Say what the listing actually saw rather than a generic message, when there is a detail.
-                return (SkipReason.InUseOrUnreadable, entry.Detail ?? "This entry could not be examined.");
+                return (SkipReason.Inaccessible, entry.Detail ?? "This entry could not be examined.");
         }
 
         // A system file is left alone without asking.
         if ((entry.Attributes & System) != 0)
-            return (SkipReason.SystemAttribute,
+            return (SkipReason.System,
                     "The file is marked as a system file; Windows or another program relies on it being here.");
 
         // A name Windows cannot handle on plain paths: naming the actual cause is kinder than a generic reason.
         var unsupported = NamePolicy.WhyUnsupported(entry.Name);
         // The checks run in this order: system attribute, unsupported name, transient name,
         // hidden, missing identity, unclassified. For example, a hidden system file is reported as
-        // SystemAttribute whether or not hidden files are included.
+        // System whether or not hidden files are included.
         if (unsupported is not null)
             return (SkipReason.UnsupportedName, unsupported);
 
         // In-progress downloads and application lock files: another program owns them.
         if (ClassificationRules.TransientKind(entry.Name) is { } transient)
         {
-            // Any transient kind other than TransientDownload gets the temporary or lock-file
+            // Any transient kind other than InProgressDownload gets the temporary or lock-file
             // wording.
-            var detail = transient == SkipReason.TransientDownload
+            var detail = transient == SkipReason.InProgressDownload
                 ? "The name marks a download that is still in progress or was left incomplete."
                 : "The name marks a temporary or lock file that another program may still be using.";
             return (transient, detail);
@@ -119,16 +119,16 @@ internal static class EntryDescriber
 
         // Hidden is a choice, not a hazard.
         if ((entry.Attributes & Hidden) != 0 && !options.IncludeHidden)
-            return (SkipReason.HiddenExcluded, "The file is hidden, and hidden files were not included.");
+            return (SkipReason.Hidden, "The file is hidden, and hidden files were not included.");
 
         // No identity means no way to verify the file has not changed before it is moved, which Tidy will not do.
         if (entry.Identity is null)
-            return (SkipReason.InUseOrUnreadable, entry.Detail ?? "The file's identity could not be read, so a move could not be verified.");
+            return (SkipReason.Inaccessible, entry.Detail ?? "The file's identity could not be read, so a move could not be verified.");
 
-        // Only a Fallback classification counts as unclassified, and it is skipped only when
+        // Only a NoMatchingRule classification counts as unclassified, and it is skipped only when
         // MoveUnclassified is off; with it on, the file enters the plan.
-        if (classification is not null && classification.Basis == ClassificationBasis.Fallback && !options.MoveUnclassified)
-            return (SkipReason.NotClassified, "No rule recognises the file, and unclassified files stay where they are.");
+        if (classification is not null && classification.Basis == ClassificationBasis.NoMatchingRule && !options.MoveUnclassified)
+            return (SkipReason.Unclassified, "No rule recognises the file, and unclassified files stay where they are.");
 
         // A null reason means the file is part of the plan and will be moved.
         return (null, null);

@@ -113,7 +113,7 @@ internal static partial class PlanValidation
         var category = classification.Category;
         // The move's category must equal the one computed from the source name, and an
         // unclassified file may move only when MoveUnclassified is set.
-        if (move.Category != category || (classification.Basis == ClassificationBasis.Unclassified && !options.MoveUnclassified))
+        if (move.Category != category || (classification.Basis == ClassificationBasis.NoMatchingRule && !options.MoveUnclassified))
         {
             return "does not match the classification rules.";
         }
@@ -124,11 +124,11 @@ internal static partial class PlanValidation
             return "does not go to its category's folder.";
         }
 
-        // A changed name is accepted only under Suffix collision handling, and only when it is one
+        // A changed name is accepted only under RenameWithSuffix, and only when it is one
         // of the names IsSuffixOf generates.
         if (!string.Equals(move.DestinationName, source.Name, StringComparison.Ordinal))
         {
-            if (options.OnCollision != CollisionPolicy.Suffix || !IsSuffixOf(move.DestinationName, source.Name))
+            if (options.OnCollision != CollisionPolicy.RenameWithSuffix || !IsSuffixOf(move.DestinationName, source.Name))
             {
                 return "renames the file in a way Tidy would not.";
             }
@@ -156,7 +156,7 @@ internal static partial class PlanValidation
         return null;
     }
 
-    /// <summary>Whether the destination is one of the names Suffix collision handling produces, counters 2 to 99.</summary>
+    /// <summary>Whether the destination is one of the names RenameWithSuffix produces, counters 2 to 99.</summary>
     private static bool IsSuffixOf(string destination, string source)
     {
         // Tries each counter in turn, making at most 98 calls to WithSuffix, so a name with

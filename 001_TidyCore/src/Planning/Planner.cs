@@ -56,16 +56,16 @@ internal static class Planner
                 continue;
             }
 
-            // A missing probe result means no problem was found. Unreadable and Missing are turned
+            // A missing probe result means no problem was found. Failed and Missing are turned
             // into skips here, so they never reach the concern checks further down.
             var permission = access.TryGetValue(item.Name, out var found) ? found : new AccessCheck(AccessCheckStatus.Ok);
-            if (permission.Status is AccessCheckStatus.Unreadable or AccessCheckStatus.Missing)
+            if (permission.Status is AccessCheckStatus.Failed or AccessCheckStatus.Missing)
             {
                 // The file cannot be examined now (or has gone), so it is skipped. Where the probe
                 // gave its own detail, that detail is kept.
                 skipped.Add(item with
                 {
-                    SkipReason = SkipReason.Unreadable,
+                    SkipReason = SkipReason.Inaccessible,
                     Detail = permission.Status is AccessCheckStatus.Missing
                         ? "The file disappeared while the plan was being made."
                         : permission.Detail ?? "The file could not be examined while the plan was being made.",
@@ -111,24 +111,24 @@ internal static class Planner
             {
                 case SubfolderState.Unsafe:
                     concerns.Add(new PlanConcern(
-                        ConcernCode.UnsafeDestination,
+                        ConcernCode.DestinationFolderUnsafe,
                         true,
                         subfolder.Detail ?? $"Something other than a regular folder is named {folderName}, so nothing will be moved into it."));
                     break;
                 case SubfolderState.Unavailable:
                     concerns.Add(new PlanConcern(
-                        ConcernCode.UnavailableDestination,
+                        ConcernCode.DestinationFolderUnavailable,
                         true,
                         subfolder.Detail ?? $"The {folderName} folder could not be opened or listed."));
                     break;
             }
 
             // This check comes before the occupied-name check, so a case-only collision is never
-            // resolved by renaming, even under KeepBoth.
+            // resolved by renaming, even under RenameWithSuffix.
             if (doomed.Contains(record.Name))
             {
                 concerns.Add(new PlanConcern(
-                    ConcernCode.CaseOnlyCollision,
+                    ConcernCode.ConflictsWithAnotherMove,
                     true,
                     $"Another file whose name differs only in case would go to the same place in {folderName}; neither is moved."));
             }
@@ -137,10 +137,10 @@ internal static class Planner
                 // The escaped name is used only in messages. The destination name itself stays
                 // unescaped.
                 var wantedName = DisplayText.Escape(record.Name, 200);
-                // Only KeepBoth looks for a free name. Under any other policy free stays null, so
-                // the move is blocked as DestinationOccupied, and the message wording depends on
+                // Only RenameWithSuffix looks for a free name. Under any other policy free stays null, so
+                // the move is blocked as DestinationExists, and the message wording depends on
                 // the policy.
-                var free = options.OnCollision == CollisionPolicy.KeepBoth
+                var free = options.OnCollision == CollisionPolicy.RenameWithSuffix
                     ? FreeName(record.Name, subfolder.Names, claimed[category])
                     : null;
                 if (free is not null)
@@ -150,16 +150,16 @@ internal static class Planner
                     // given the same suffixed name.
                     claimed[category].Add(free);
                     concerns.Add(new PlanConcern(
-                        ConcernCode.WillBeRenamed,
+                        ConcernCode.RenamedToAvoidCollision,
                         false,
                         $"{folderName} already has a file named {wantedName}, so this one will be named {DisplayText.Escape(free, 200)}."));
                 }
                 else
                 {
                     concerns.Add(new PlanConcern(
-                        ConcernCode.DestinationOccupied,
+                        ConcernCode.DestinationExists,
                         true,
-                        options.OnCollision == CollisionPolicy.KeepBoth
+                        options.OnCollision == CollisionPolicy.RenameWithSuffix
                             ? $"{folderName} already has a file named {wantedName}, and no free name with a suffix was found. Nothing will be overwritten."
                             : $"{folderName} already has a file named {wantedName}. Nothing will be overwritten, so this file stays where it is."));
                 }
@@ -186,7 +186,7 @@ internal static class Planner
                 }
             }
 
-            // Non-blocking concerns such as WillBeRenamed or InUse leave the move Ready.
+            // Non-blocking concerns such as RenamedToAvoidCollision or InUse leave the move Ready.
             var blocked = concerns.Any(concern => concern.Blocking);
             // The identifier is built from the count before the add, so the first move is m0001
             // and the twelfth is m0012. The invariant culture fixes the digits used. Concerns are
@@ -251,11 +251,11 @@ internal static class Planner
             Problem = info.State switch
             {
                 SubfolderState.Unsafe => new PlanConcern(
-                    ConcernCode.UnsafeDestination,
+                    ConcernCode.DestinationFolderUnsafe,
                     true,
                     info.Detail ?? $"Something other than a regular folder is named {name}."),
                 SubfolderState.Unavailable => new PlanConcern(
-                    ConcernCode.UnavailableDestination,
+                    ConcernCode.DestinationFolderUnavailable,
                     true,
                     info.Detail ?? $"The {name} folder could not be opened or listed."),
                 _ => null,

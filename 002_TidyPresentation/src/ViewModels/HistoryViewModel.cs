@@ -552,7 +552,7 @@ public sealed class HistoryViewModel : ObservableObject, IDisposable
         var selectedId = select ?? SelectedOperation?.OperationId;
         switch (result.Status)
         {
-            case JournalStatus.Available:
+            case JournalStatus.Ok:
                 var shown = new List<OperationViewModel>();
                 // Every entry of one refresh is formatted with the same ValueFormat, taken once
                 // above.
@@ -561,10 +561,10 @@ public sealed class HistoryViewModel : ObservableObject, IDisposable
                 ReplaceOperations(shown.AsReadOnly());
                 StatusDetail = null;
                 // A readable journal with no operations is shown as empty, not as available.
-                State = Operations.Count == 0 ? HistoryState.Empty : HistoryState.Available;
+                State = Operations.Count == 0 ? HistoryState.Empty : HistoryState.List;
                 break;
 
-            case JournalStatus.Missing:
+            case JournalStatus.NotFound:
                 // A missing journal counts as empty, and the engine's status detail is kept as the
                 // explanation.
                 ReplaceOperations([]);
@@ -676,7 +676,7 @@ public sealed class HistoryViewModel : ObservableObject, IDisposable
         IsLoadingDetail = false;
         // Anything but exactly one available record, zero records for example, falls back to the
         // listing's record and raises a notice.
-        if (result.Status == JournalStatus.Available && result.Operations.Count == 1)
+        if (result.Status == JournalStatus.Ok && result.Operations.Count == 1)
         {
             Detail = new OperationDetailViewModel(result.Operations[0], Format);
         }
@@ -1051,8 +1051,8 @@ public sealed class HistoryViewModel : ObservableObject, IDisposable
     private void ShowProgress(TidyProgress report)
     {
         // The text uses OrganizeViewModel's formatter, so both windows word progress alike.
-        // Stopping is always false because reports are dropped once stopping.
-        ProgressText = OrganizeViewModel.ProgressTextOf(report, stopping: false, Format);
+        // Applying is false: undo and recovery never check a folder again for an apply.
+        ProgressText = OrganizeViewModel.ProgressTextOf(report, applying: false, Format);
         // A report without a fraction makes the bar indeterminate and leaves the last value as it
         // was.
         if (report.Fraction is { } fraction)

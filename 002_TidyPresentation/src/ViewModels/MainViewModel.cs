@@ -152,9 +152,9 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         await History.RefreshAsync().ConfigureAwait(true);
 
         var folder = options.Folder;
-        // Scans only while Organize is still Empty, so work the user began during the history
+        // Scans only while Organize is still at Start, so work the user began during the history
         // refresh is not replaced.
-        if (folder is not null && Organize.State == OrganizeState.Empty)
+        if (folder is not null && Organize.State == OrganizeState.Start)
         {
             await Organize.ScanTextAsync(folder, true).ConfigureAwait(true);
         }

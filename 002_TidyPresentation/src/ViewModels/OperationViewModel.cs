@@ -94,22 +94,22 @@ public sealed class OperationDetailViewModel
         // Undo is offered only when the run is neither running nor damaged, its moves were read,
         // at least one file is counted in place, and at least one entry passes the candidate test
         // the preview uses. The count alone is not enough.
-        CanUndo = record.Status is not (OperationStatus.Running or OperationStatus.JournalFailed)
+        CanUndo = record.Status is not (OperationStatus.InProgress or OperationStatus.Damaged)
             && EntriesKnown
             && record.MovesInPlace > 0
             && record.Entries.Any(UndoPreflightViewModel.IsCandidate);
 
         // Arms are tried from top to bottom, so status problems come before unreadable entries,
-        // and those come before undo history. For example, a Running record with unread entries
-        // gets the Running message. The last arm covers every remaining case, such as no file
+        // and those come before undo history. For example, an InProgress record with unread entries
+        // gets the InProgress message. The last arm covers every remaining case, such as no file
         // counted in place or no entry left as a candidate.
         UndoUnavailableReason = CanUndo
             ? null
             : record.Status switch
             {
-                OperationStatus.Running =>
+                OperationStatus.InProgress =>
                     "A Tidy run is working on this operation right now. Refresh when it has finished.",
-                OperationStatus.JournalFailed => "This operation's journal is damaged, so Tidy cannot undo it.",
+                OperationStatus.Damaged => "This operation's journal is damaged, so Tidy cannot undo it.",
                 _ when !EntriesKnown =>
                     "Tidy could not read this operation's moves, so it cannot show what undoing it would do. Refresh to try again.",
                 _ when record.Undo == UndoState.Undone => "Every file this operation moved has already been moved back.",
@@ -226,7 +226,7 @@ public sealed class JournalEntryRowViewModel
         // tests.
         if (entry.UndoState is { } undoState)
         {
-            UndoState = Wording.MoveStateLabel(undoState, undone: true);
+            UndoState = Wording.MoveStateLabel(undoState, undo: true);
             UndoProblem = entry.UndoProblem is { } undoProblem ? Wording.ProblemLabel(undoProblem) : null;
             var undoDetail = DisplayText.Reveal(entry.UndoDetail, 4096);
             var undoCause = string.IsNullOrEmpty(undoDetail) ? NullIfEmpty(Wording.MoveStateExplanation(undoState, true)) : undoDetail;
@@ -234,7 +234,7 @@ public sealed class JournalEntryRowViewModel
             // The next step is its own line (the right answer to the result shown), and when it carries the
             // same reason as the conflict it would be said twice. Keep the guidance, and drop the cause when
             // the guidance already carries it.
-            UndoGuidance = undoState == MoveState.Conflict && entry.UndoProblem is { } conflict
+            UndoGuidance = undoState == MoveState.Failed && entry.UndoProblem is { } conflict
                 ? Wording.ProblemGuidance(conflict, true)
                 : null;
 

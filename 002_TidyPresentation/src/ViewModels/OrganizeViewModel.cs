@@ -260,7 +260,7 @@ public sealed class OrganizeViewModel : ObservableObject, IDisposable
     {
         IncludeHidden = IncludeHidden,
         MoveUnclassified = MoveUnclassified,
-        OnCollision = RenameOnCollision ? CollisionPolicy.RenameIncoming : CollisionPolicy.Skip,
+        OnCollision = RenameOnCollision ? CollisionPolicy.RenameWithSuffix : CollisionPolicy.Skip,
     };
 
     /// <summary>True when the options may be changed, which is whenever nothing is being moved.</summary>
@@ -1183,21 +1183,21 @@ public sealed class OrganizeViewModel : ObservableObject, IDisposable
         // together before any arm that names an item can match.
         return report.Stage switch
         {
-            TidyStage.ListingFolder => applying
+            TidyStage.Scanning => applying
                 ? "Checking the folder again: listing its items…"
                 : "Listing the items in the folder…",
-            TidyStage.Analyzing when report.Total is { } expected && report.Completed >= expected => applying
+            TidyStage.Planning when report.Total is { } expected && report.Completed >= expected => applying
                 ? "Checking the folder again: comparing with the plan…"
                 : "Putting the plan together…",
-            TidyStage.Analyzing when item is not null => $"{(applying ? "Checking the folder again" : "Checking files")} · {count} · {item}",
-            TidyStage.Analyzing => applying ? "Checking the folder again…" : "Checking files…",
+            TidyStage.Planning when item is not null => $"{(applying ? "Checking the folder again" : "Checking files")} · {count} · {item}",
+            TidyStage.Planning => applying ? "Checking the folder again…" : "Checking files…",
             // An apply's recovery stage repairs an interrupted earlier run before this run has
             // moved anything, so it has to be worded on its own.
-            TidyStage.Recovery => "Checking an interrupted earlier operation first…",
-            TidyStage.Moving when item is not null => $"Moving file {count} · {item}",
-            TidyStage.Moving => "Moving files…",
-            TidyStage.RollingBack when item is not null => $"Moving back file {count} · {item}",
-            TidyStage.RollingBack => "Moving files back…",
+            TidyStage.Recovering => "Checking an interrupted earlier operation first…",
+            TidyStage.Applying when item is not null => $"Moving file {count} · {item}",
+            TidyStage.Applying => "Moving files…",
+            TidyStage.Undoing when item is not null => $"Moving back file {count} · {item}",
+            TidyStage.Undoing => "Moving files back…",
             _ => "Working…",
         };
     }

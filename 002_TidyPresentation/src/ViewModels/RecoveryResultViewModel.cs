@@ -51,23 +51,23 @@ public sealed class RecoveryResultViewModel
 
         (string title, Tone tone) = result.Status switch
         {
-            RunStatus.Nothing => ("Nothing needed checking", Tone.Neutral),
-            RunStatus.Ok => ("Checked: every interrupted move is settled", Tone.Success),
-            RunStatus.Degraded => ("Some interrupted moves could not be checked yet", Tone.Warning),
-            RunStatus.Cancelled => ("Checking stopped", Tone.Warning),
+            RunStatus.NothingToDo => ("Nothing needed checking", Tone.Neutral),
+            RunStatus.Completed => ("Checked: every interrupted move is settled", Tone.Success),
+            RunStatus.CompletedWithProblems => ("Some interrupted moves could not be checked yet", Tone.Warning),
+            RunStatus.Canceled => ("Checking stopped", Tone.Warning),
             RunStatus.Rejected => (result.Rejection is { } reason ? Wording.Rejection(reason).Title : "Tidy refused the request", Tone.Danger),
-            RunStatus.Fault => ("The journal could not be written", Tone.Danger),
+            RunStatus.JournalFailed => ("The journal could not be written", Tone.Danger),
             _ => ("Checking finished with an unrecognised result", Tone.Warning)
         };
 
         // Each tally walks Reconciled separately, so a move in any state other than these three
         // still counts toward the total but appears in none of the three figures.
-        int had = result.Reconciled.Count(move => move.State is MoveState.Completed);
-        int had_not = result.Reconciled.Count(move => move.State is MoveState.Undone);
-        int in_neither = result.Reconciled.Count(move => move.State is MoveState.Compensated);
+        int had = result.Reconciled.Count(move => move.State is MoveState.ReconciledMoved);
+        int had_not = result.Reconciled.Count(move => move.State is MoveState.ReconciledNotMoved);
+        int in_neither = result.Reconciled.Count(move => move.State is MoveState.ReconciledMissing);
 
         // With no reconciled moves the counts line is null rather than a sentence of zeros;
-        // otherwise three moves with two Completed and one Undone report 2 had happened, 1 had
+        // otherwise three moves with two ReconciledMoved and one ReconciledNotMoved report 2 had happened, 1 had
         // not, 0 found in neither place.
         string? countsText = result.Reconciled.Count == 0
             ? null

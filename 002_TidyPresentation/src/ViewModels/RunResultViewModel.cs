@@ -101,8 +101,8 @@ public sealed class RunResultViewModel
 
     /// <summary>
     /// Count sorts the outcomes into buckets, a status switch picks the wording, and the rows are
-    /// built from the same outcomes. rootPath is used only by the rows to shorten paths. Done earns
-    /// Success tone only when every outcome is Completed. For example, Done with 14 of 16 completed
+    /// built from the same outcomes. rootPath is used only by the rows to shorten paths. Completed earns
+    /// Success tone only when every outcome is Succeeded. For example, Completed with 14 of 16 succeeded
     /// fails the first arm and falls through to the Warning arm, whose guidance comes from
     /// ProblemSentences.
     /// </summary>
@@ -111,7 +111,7 @@ public sealed class RunResultViewModel
         ArgumentNullException.ThrowIfNull(result);
         ArgumentNullException.ThrowIfNull(format);
 
-        // With undo false, a Duplicate outcome counts as Unknown here, not as moved.
+        // With undo false, a ReconciledMoved outcome counts as Unknown here, not as moved.
         Counts counts = Count(result.Outcomes, undo: false);
         int total = result.Outcomes.Count;
         // The total > 0 guard stops an empty result from passing as "everything moved" (0 == 0)
@@ -120,15 +120,15 @@ public sealed class RunResultViewModel
         bool everything = total > 0 && counts.Moved == total;
         (string title, Tone tone, string guidance) = result.Status switch
         {
-            RunStatus.Done when everything => (
+            RunStatus.Completed when everything => (
                 counts.Moved == 1 ? "Done: 1 file moved" : $"Done: {format.Count(counts.Moved, "file", "files")} moved",
                 Tone.Success,
                 "Every move is recorded in History, where you can undo it while it is among the most recent 100 operations."),
-            RunStatus.Done or RunStatus.Partial => (
+            RunStatus.Completed or RunStatus.CompletedWithProblems => (
                 $"{format.Number(counts.Moved)} of {format.Count(total, "file", "files")} moved",
                 Tone.Warning,
                 ProblemSentences(counts, undo: false, format)),
-            RunStatus.Cancelled => (
+            RunStatus.Canceled => (
                 $"Stopped: {format.Number(counts.Moved)} of {format.Count(total, "file", "files")} moved",
                 Tone.Warning,
                 "Tidy stopped between two files. The files listed as moved are in their new folders and recorded in History; the others were not touched."),
@@ -136,8 +136,8 @@ public sealed class RunResultViewModel
                 "Nothing was moved",
                 Tone.Neutral,
                 "None of the planned moves could be attempted. Nothing was changed."),
-            RunStatus.Refused => Refused(result.Rejection, undo: false),
-            RunStatus.PersistenceUnknown => (
+            RunStatus.Rejected => Refused(result.Rejection, undo: false),
+            RunStatus.JournalFailed => (
                 "Stopped: the journal could not be written",
                 Tone.Danger,
                 "The files listed as moved were moved. Tidy checks any file whose outcome was not recorded: choose Check now in History."),
@@ -151,7 +151,7 @@ public sealed class RunResultViewModel
         // cap. OperationText exists only when the journal gave an operation id, and that id is
         // what CanUndo needs.
         var viewModel = new RunResultViewModel(false, result.Status, title, tone, guidance,
-            DisplayText.Reveal(result.StatusDetail, 4096, strict: false))
+            DisplayText.Reveal(result.StatusDetail, 4096, allowLineBreaks: false))
         {
             OperationId = result.OperationId,
             OperationText = result.OperationId is null ? null : $"Recorded in History as operation {result.OperationId}.",
@@ -161,13 +161,13 @@ public sealed class RunResultViewModel
             Unknown = counts.Unknown,
             CountsText = DescribeCounts(counts, undo: false, format),
             Outcomes = [.. result.Outcomes.Select(outcome => new OutcomeRowViewModel(outcome, rootPath, undo: false))],
-            DurationText = result.Status == RunStatus.Refused ? null : $"Took {format.Duration(result.Duration)}",
+            DurationText = result.Status == RunStatus.Rejected ? null : $"Took {format.Duration(result.Duration)}",
         };
         return viewModel;
     }
 
     /// <summary>
-    /// This mirrors FromApply, with these differences: Duplicate outcomes count as moved back, a
+    /// This mirrors FromApply, with these differences: ReconciledMoved outcomes count as moved back, a
     /// complete success has null guidance, so Announcement is just the title, OperationText is
     /// never set, and the removed folders get their own line.
     /// </summary>
@@ -178,20 +178,20 @@ public sealed class RunResultViewModel
 
         Counts counts = Count(result.Outcomes, undo: true);
         int total = result.Outcomes.Count;
-        // The same empty-result guard as in FromApply: with no outcomes, Done cannot read as a
+        // The same empty-result guard as in FromApply: with no outcomes, Completed cannot read as a
         // full success.
         bool everything = total > 0 && counts.Moved == total;
         (string title, Tone tone, string? guidance) = result.Status switch
         {
-            RunStatus.Done when everything => (
+            RunStatus.Completed when everything => (
                 counts.Moved == 1 ? "Done: 1 file moved back" : $"Done: {format.Count(counts.Moved, "file", "files")} moved back",
                 Tone.Success,
                 null),
-            RunStatus.Done or RunStatus.Partial => (
+            RunStatus.Completed or RunStatus.CompletedWithProblems => (
                 $"{format.Number(counts.Moved)} of {format.Count(total, "file", "files")} moved back",
                 Tone.Warning,
                 ProblemSentences(counts, undo: true, format)),
-            RunStatus.Cancelled => (
+            RunStatus.Canceled => (
                 $"Stopped: {format.Number(counts.Moved)} of {format.Count(total, "file", "files")} moved back",
                 Tone.Warning,
                 "Tidy stopped between two files. The files listed as moved back are back; the others are still in their new folders. Choose Undo again to continue."),
@@ -199,8 +199,8 @@ public sealed class RunResultViewModel
                 "Nothing to move back",
                 Tone.Neutral,
                 "By the journal's record, no file of this operation is still in its new place. Nothing was moved."),
-            RunStatus.Refused => Refused(result.Rejection, undo: true),
-            RunStatus.PersistenceUnknown => (
+            RunStatus.Rejected => Refused(result.Rejection, undo: true),
+            RunStatus.JournalFailed => (
                 "Stopped: the journal could not be written",
                 Tone.Danger,
                 "The files listed as moved back were moved back. Tidy checks any file whose outcome was not recorded: choose Check now."),
@@ -220,7 +220,7 @@ public sealed class RunResultViewModel
 
         // OperationId is kept for reference, but CanUndo stays false because IsUndo is true.
         var viewModel = new RunResultViewModel(true, result.Status, title, tone, guidance,
-            DisplayText.Reveal(result.StatusDetail, 4096, strict: false))
+            DisplayText.Reveal(result.StatusDetail, 4096, allowLineBreaks: false))
         {
             OperationId = result.OperationId,
             Moved = counts.Moved,
@@ -230,7 +230,7 @@ public sealed class RunResultViewModel
             CountsText = DescribeCounts(counts, undo: true, format),
             Outcomes = [.. result.Outcomes.Select(outcome => new OutcomeRowViewModel(outcome, rootPath, undo: true))],
             FoldersRemovedText = folders,
-            DurationText = result.Status == RunStatus.Refused ? null : $"Took {format.Duration(result.Duration)}",
+            DurationText = result.Status == RunStatus.Rejected ? null : $"Took {format.Duration(result.Duration)}",
         };
         return viewModel;
     }
@@ -238,7 +238,7 @@ public sealed class RunResultViewModel
     /// <summary>
     /// A run the engine never returned, because it ended on an exception. Said plainly.
     /// </summary>
-    public static RunResultViewModel FromFault(Exception exception, bool undo)
+    public static RunResultViewModel FromFault(Exception exception, bool undo = false)
     {
         // The detail shown is the exception's type name and message, for example "IOException: …",
         // capped at 4,096 characters. Status stays null, and all counts stay zero.
@@ -250,7 +250,7 @@ public sealed class RunResultViewModel
             tone: Tone.Danger,
             guidance: (undo ? "Tidy cannot show what the undo did." : "Tidy cannot show what the run did.") +
                       " Tidy records each move before it makes it, so History shows what happened. If a file was being moved at that moment, it shows as interrupted, and Check now finds out where it is.",
-            detail: DisplayText.Reveal($"{exception.GetType().Name}: {exception.Message}", 4096, strict: false));
+            detail: DisplayText.Reveal($"{exception.GetType().Name}: {exception.Message}", 4096, allowLineBreaks: false));
     }
 
     /// <summary>
@@ -271,7 +271,7 @@ public sealed class RunResultViewModel
     /// <summary>What happened to the files that did not move cleanly, in plain words.</summary>
     private static string ProblemSentences(Counts counts, bool undo, ValueFormat format)
     {
-        // Builds the Warning guidance for Done or Partial runs that did not move everything. For
+        // Builds the Warning guidance for Completed or CompletedWithProblems runs that did not move everything. For
         // example, on an apply with NotMoved 2, NotAttempted 1 and Unknown 0, it reads "3 files
         // were not moved and were left exactly where they were. Each file below says what
         // happened."
@@ -301,7 +301,7 @@ public sealed class RunResultViewModel
                 : $"For {format.Number(counts.Unknown)} files, the outcome is not known yet; to find out where they are, {anotherApp}.");
         }
         // Reached when nothing needs attention: either no outcomes came back at all (Moved is 0),
-        // or every file moved but the status was still Partial or not a full success.
+        // or every file moved but the status was still CompletedWithProblems or not a full success.
         if (sentences.Count == 0)
         {
             sentences.Add(counts.Moved == 0
@@ -314,8 +314,8 @@ public sealed class RunResultViewModel
     }
 
     /// <summary>
-    /// Sorts each outcome into exactly one bucket. A Duplicate counts as moved only during undo.
-    /// Any other state, including Duplicate during apply, falls to Unknown, so an unexpected state
+    /// Sorts each outcome into exactly one bucket. A ReconciledMoved counts as moved only during undo.
+    /// Any other state, including ReconciledMoved during apply, falls to Unknown, so an unexpected state
     /// is never shown as moved.
     /// </summary>
     private static Counts Count(IReadOnlyList<MoveOutcome> outcomes, bool undo)
@@ -325,11 +325,11 @@ public sealed class RunResultViewModel
         {
             switch (outcome.State)
             {
-                case MoveState.Completed:
-                case MoveState.Duplicate when undo:
+                case MoveState.Succeeded:
+                case MoveState.ReconciledMoved when undo:
                     counts.Moved++;
                     break;
-                case MoveState.Skipped:
+                case MoveState.Failed:
                     counts.NotMoved++;
                     break;
                 case MoveState.NotAttempted:
@@ -384,24 +384,24 @@ public sealed class OutcomeRowViewModel
         // During undo the file sits at ToPath before moving back, so that path supplies the name.
         // During apply the name comes from FromPath.
         string primaryPath = undo ? outcome.ToPath : outcome.FromPath;
-        Name = DisplayText.Reveal(PathText.LastSegment(primaryPath), 300, strict: false);
-        From = DisplayText.Reveal(PathText.RelativeTo(outcome.FromPath, rootPath), 4096, strict: false);
-        To = DisplayText.Reveal(PathText.RelativeTo(outcome.ToPath, rootPath), 4096, strict: false);
+        Name = DisplayText.Reveal(PathText.LastSegment(primaryPath), 300, allowLineBreaks: false);
+        From = DisplayText.Reveal(PathText.RelativeTo(outcome.FromPath, rootPath), 4096, allowLineBreaks: false);
+        To = DisplayText.Reveal(PathText.RelativeTo(outcome.ToPath, rootPath), 4096, allowLineBreaks: false);
 
         Problem = outcome.Problem is { } problem ? Wording.ProblemLabel(problem) : null;
-        // A Completed move that still carries a problem gets its own Warning label. All other
+        // A Succeeded move that still carries a problem gets its own Warning label. All other
         // states take the standard label for that state.
-        State = outcome.State == MoveState.Completed && outcome.Problem is not null
+        State = outcome.State == MoveState.Succeeded && outcome.Problem is not null
             ? new StatusLabel(undo ? "Moved back, with a problem" : "Moved, with a problem", Tone.Warning)
             : Wording.MoveStateLabel(outcome.State, undo);
 
         // The engine's own wording when it gave one; Tidy's rendering otherwise.
-        string engine = DisplayText.Reveal(outcome.Detail, 4096, strict: false);
+        string engine = DisplayText.Reveal(outcome.Detail, 4096, allowLineBreaks: false);
         // Detail is never an empty string: it is either the engine's text, Tidy's explanation for
         // the state, or null when that explanation is empty.
         Detail = string.IsNullOrEmpty(engine) ? NullIfEmpty(Wording.MoveStateExplanation(outcome.State, undo)) : engine;
-        // Guidance only appears for a Skipped outcome that names a problem.
-        string? guidance = outcome.State == MoveState.Skipped && outcome.Problem is { } skipped
+        // Guidance only appears for a Failed outcome that names a problem.
+        string? guidance = outcome.State == MoveState.Failed && outcome.Problem is { } skipped
             ? Wording.ProblemGuidance(skipped, undo)
             : null;
         // When the detail only repeats the guidance, keep it once.

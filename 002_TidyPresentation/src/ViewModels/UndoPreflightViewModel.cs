@@ -169,9 +169,9 @@ public sealed class UndoPreflightViewModel
                 continue;
             }
 
-            // Any settled state other than Moved or RestoredByIdentical means the file was never
+            // Any settled state other than Succeeded or ReconciledMoved means the file was never
             // put in a new place.
-            if (entry.State is not (MoveState.Moved or MoveState.RestoredByIdentical))
+            if (entry.State is not (MoveState.Succeeded or MoveState.ReconciledMoved))
             {
                 notMoved++;
                 continue;
@@ -245,14 +245,14 @@ public sealed class UndoPreflightViewModel
     /// it back yet.</summary>
     internal static bool IsCandidate(JournalEntry entry) =>
         !IsUnsettled(entry)
-        && entry.State is MoveState.Moved or MoveState.RestoredByIdentical
-        && entry.UndoState is not (MoveState.Moved or MoveState.RestoredByIdentical);
+        && entry.State is MoveState.Succeeded or MoveState.ReconciledMoved
+        && entry.UndoState is not (MoveState.Succeeded or MoveState.ReconciledMoved);
 
     /// <summary>An interrupted recorded outcome, of the move or of its undo: Tidy could not name what happened.
     /// This is the recovery question, not an undoable one.</summary>
     internal static bool IsUnsettled(JournalEntry entry) =>
-        entry.State is MoveState.Interrupted or MoveState.UndoInterrupted
-        || entry.UndoState is MoveState.Interrupted or MoveState.UndoInterrupted;
+        entry.State is MoveState.Interrupted
+        || entry.UndoState is MoveState.Interrupted;
 
     /// <summary>
     /// Every path reads as Unknown here, so each candidate gets a "Could not check" row and

@@ -135,7 +135,15 @@ internal static partial class Ntdll
     internal const int FileDispositionInformationClass = 13;
     internal const int FileFsDeviceInformationClass = 4;
     internal const uint FileRemoteDevice = 0x00000010;
+    internal const uint FileAttributeHidden = 0x00000002;
+    internal const uint FileAttributeSystem = 0x00000004;
+    internal const uint FileAttributeDirectory = 0x00000010;
+    internal const uint FileAttributeReparsePoint = 0x00000400;
+    internal const uint FileAttributeOffline = 0x00001000;
+    internal const uint FileAttributeRecallOnOpen = 0x00040000;
+    internal const uint FileAttributeRecallOnDataAccess = 0x00400000;
 
+    internal const int StatusSuccess = 0;
     internal const int StatusObjectNameInvalid = unchecked((int)0xC0000033);
     internal const int StatusObjectNameNotFound = unchecked((int)0xC0000034);
     internal const int StatusObjectNameCollision = unchecked((int)0xC0000035);
