@@ -47,6 +47,9 @@ public sealed partial class JournalStore
     /// <summary>Windows result code for a lock violation.</summary>
     private const int LockViolation = unchecked((int)0x80070021);
 
+    /// <summary>The result code .NET gives elsewhere than Windows when the lock file is held (EWOULDBLOCK).</summary>
+    private const int WouldBlock = 11;
+
     /// <summary>
     /// Prepares the journal folder before the first write.
     /// </summary>
@@ -110,7 +113,7 @@ public sealed partial class JournalStore
             // OpenOrCreate reuses it.
             return new FileStream(Path.Combine(DirectoryPath, LockFileName), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 1, FileOptions.None);
         }
-        catch (IOException ex) when (ex.HResult is SharingViolation or LockViolation)
+        catch (IOException ex) when (ex.HResult is SharingViolation or LockViolation or WouldBlock)
         {
             // Another holder of the lock file is the expected busy case, so it is reported as null
             // rather than as an error.

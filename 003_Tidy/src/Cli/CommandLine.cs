@@ -74,7 +74,7 @@ internal static class CommandLine
                         CollisionPolicy? policy = NextValue() switch
                         {
                             "skip" => CollisionPolicy.Skip,
-                            "rename" => CollisionPolicy.Rename,
+                            "rename" => CollisionPolicy.RenameWithSuffix,
                             _ => null,
                         };
                         if (!policy.HasValue)

@@ -47,7 +47,7 @@ internal sealed class HumanRenderer
     {
         // For any status other than Available, Items is not listed; only the requested path, the
         // status and the detail are printed.
-        if (result.Status != FolderStatus.Available)
+        if (result.Status != FolderStatus.Ok)
         {
             FolderProblem(result.RequestedPath, result.Status, result.StatusDetail);
             return;
@@ -159,7 +159,7 @@ internal sealed class HumanRenderer
         string text = string.Empty;
         if (options.IncludeHidden) text += " --include-hidden";
         if (options.MoveUnclassified) text += " --move-unclassified";
-        if (options.OnCollision == CollisionPolicy.Rename) text += " --on-collision rename";
+        if (options.OnCollision == CollisionPolicy.RenameWithSuffix) text += " --on-collision rename";
         return text;
     }
 
@@ -199,7 +199,7 @@ internal sealed class HumanRenderer
         {
             string state = outcome.State switch
             {
-                MoveState.Done => undo ? "moved back" : "moved",
+                MoveState.Succeeded => undo ? "moved back" : "moved",
                 MoveState.Failed => "NOT moved",
                 MoveState.NotAttempted => "not attempted",
                 _ => outcome.State.ToString(),
@@ -278,7 +278,7 @@ internal sealed class HumanRenderer
         Line($"  {E(entry.MoveId, 20)}  {entry.State}{undo}  {E(entry.SourcePath)}  ->  {E(entry.DestinationPath)}");
         if (entry.Detail is not null) Line($"           {entry.Detail}");
         // The undo detail is printed only when the undo did not end as Done.
-        if (entry.UndoDetail is not null && entry.UndoState != MoveState.Done)
+        if (entry.UndoDetail is not null && entry.UndoState != MoveState.Succeeded)
         {
             Line($"           {entry.UndoDetail}");
         }
@@ -306,7 +306,7 @@ internal sealed class HumanRenderer
     /// </summary>
     private static string Status(OperationStatus status) => status switch
     {
-        OperationStatus.CompletedWithIssues => "completed with problems",
+        OperationStatus.CompletedWithProblems => "completed with problems",
         OperationStatus.InProgress => "in progress",
         OperationStatus.JournalFailed => "journal failed",
         _ => status.ToString().ToLowerInvariant(),
@@ -318,7 +318,7 @@ internal sealed class HumanRenderer
     private static string Undo(UndoState state) => state switch
     {
         UndoState.NotUndone => "not undone",
-        UndoState.Partial => "partly undone",
+        UndoState.PartiallyUndone => "partly undone",
         UndoState.Undone => "undone",
         UndoState.NothingToUndo => "nothing to undo",
         _ => "undo interrupted",
@@ -330,17 +330,17 @@ internal sealed class HumanRenderer
     /// </summary>
     internal static string Describe(SkipReason reason) => reason switch
     {
-        SkipReason.SubfolderNotEntered => "folder (not entered)",
-        SkipReason.LinkNotFollowed => "link or junction (not followed)",
-        SkipReason.CloudOnlyFile => "cloud file",
-        SkipReason.SpecialFile => "special file-system entry",
+        SkipReason.Folder => "folder (not entered)",
+        SkipReason.Link => "link or junction (not followed)",
+        SkipReason.CloudFile => "cloud file",
+        SkipReason.ReparsePoint => "special file-system entry",
         SkipReason.Hidden => "hidden file",
         SkipReason.System => "system file",
         SkipReason.InProgressDownload => "download in progress",
-        SkipReason.TemporaryOrLockFile => "temporary or lock file",
+        SkipReason.TemporaryFile => "temporary or lock file",
         SkipReason.Unclassified => "no rule recognises it",
-        SkipReason.AmbiguousName => "unusual name most programs cannot handle",
-        SkipReason.InspectionFailed => "could not be examined",
+        SkipReason.UnsupportedName => "unusual name most programs cannot handle",
+        SkipReason.Inaccessible => "could not be examined",
         _ => reason.ToString(),
     };
 }

@@ -36,7 +36,7 @@ internal static partial class TidyApp
         IReadOnlyList<string> args,
         TextWriter output,
         TextWriter error,
-        Func<string, ITidyEngine> createEngine,
+        Func<string?, ITidyEngine> createEngine,
         string version,
         TimeZoneInfo timeZone,
         CancellationToken cancellationToken)
@@ -162,7 +162,7 @@ internal static partial class TidyApp
                 null, cancellationToken);
             await Write(result, () => human.Scan(result));
             // Any folder status other than Ready gives exit 3, after the result has been printed.
-            return result.Status == FolderStatus.Ready ? ExitCodes.Success : ExitCodes.CouldNotStart;
+            return result.Status == FolderStatus.Ok ? ExitCodes.Success : ExitCodes.CouldNotStart;
         }
 
         internal async Task<int> Plan(ITidyEngine engine, CancellationToken cancellationToken)
@@ -183,7 +183,7 @@ internal static partial class TidyApp
             }
 
             await Write(result, () => human.Plan(result, options.OutputFile));
-            return result.Status == FolderStatus.Ready ? ExitCodes.Success : ExitCodes.CouldNotStart;
+            return result.Status == FolderStatus.Ok ? ExitCodes.Success : ExitCodes.CouldNotStart;
         }
 
         /// <summary>
@@ -313,7 +313,7 @@ internal static partial class TidyApp
             // In folder mode the plan was made moments ago, so the engine's detail is replaced
             // with one telling the user to plan and review again. Only StatusDetail changes;
             // status and rejection, and so the exit code, stay as returned.
-            if (result.Rejection == RejectionReason.PlanChanged && options.Folder is not null)
+            if (result.Rejection == RejectionReason.PlanIdMismatch && options.Folder is not null)
             {
                 result = result with
                 {
@@ -325,8 +325,8 @@ internal static partial class TidyApp
             }
 
             await Write(result, () => human.Apply(result));
-            // For example, a Partial run gives 5 and a refusal because the lock could not be
-            // acquired gives 3.
+            // For example, a run that left files unmoved gives 5 and a refusal because another
+            // run is active gives 4.
             return ExitCodeFor(result.Status, result.Rejection);
         }
 
@@ -373,7 +373,7 @@ internal static partial class TidyApp
             await Write(result, () => human.History(result));
             // Only a journal reported unreadable with a safety copy gives exit 3; every other
             // journal status counts as success.
-            return result.Status == JournalStatus.UnreadableWithSafetyCopy
+            return result.Status == JournalStatus.Unavailable
                 ? ExitCodes.CouldNotStart
                 : ExitCodes.Success;
         }
@@ -386,7 +386,7 @@ internal static partial class TidyApp
                 new HistoryRequest { OperationId = options.Target }, cancellationToken);
             await Write(result, () => human.Show(result));
             // Any status other than OperationFound gives exit 3.
-            return result.Status == JournalStatus.OperationFound
+            return result.Status == JournalStatus.Ok
                 ? ExitCodes.Success
                 : ExitCodes.CouldNotStart;
         }

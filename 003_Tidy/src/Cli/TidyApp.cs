@@ -9,14 +9,14 @@ internal static partial class TidyApp
     // that kept the run from starting gives 3, and every other refusal gives 4.
     internal static int ExitCodeFor(RunStatus status, RejectionReason? rejection) => status switch
     {
-        RunStatus.Completed or RunStatus.CompletedWithProblems => ExitCodes.Success,
-        RunStatus.Partial => ExitCodes.Partial,
-        RunStatus.Cancelled => ExitCodes.Cancelled,
-        RunStatus.RecoveryFailed => ExitCodes.JournalFailed,
+        RunStatus.Completed or RunStatus.NothingToDo => ExitCodes.Success,
+        RunStatus.CompletedWithProblems => ExitCodes.Partial,
+        RunStatus.Canceled => ExitCodes.Cancelled,
+        RunStatus.JournalFailed => ExitCodes.JournalFailed,
         _ => rejection switch
         {
-            RejectionReason.CouldNotAcquireLock or RejectionReason.DestinationRootConflict or
-            RejectionReason.DestinationsConflict or RejectionReason.JournalProgressAmbiguous =>
+            RejectionReason.FolderUnavailable or RejectionReason.FolderNotAllowed or
+            RejectionReason.JournalUnavailable or RejectionReason.OperationNotFound =>
                 ExitCodes.CouldNotStart,
             _ => ExitCodes.Refused,
         },

@@ -17,7 +17,7 @@ internal sealed class FileSystemPathProbe : IPathProbe
     {
         if (string.IsNullOrWhiteSpace(path) || !Path.IsPathFullyQualified(path))
         {
-            return PathPresence.Unreachable;
+            return PathPresence.Unknown;
         }
 
         try
@@ -32,7 +32,7 @@ internal sealed class FileSystemPathProbe : IPathProbe
         catch (Exception exception) when (
             exception is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
-            return PathPresence.Unreachable;
+            return PathPresence.Unknown;
         }
     }
 

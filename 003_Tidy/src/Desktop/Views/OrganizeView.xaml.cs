@@ -147,7 +147,7 @@ public partial class OrganizeView : UserControl
 
             // Leaving the confirmation while still in Preview returns focus to Apply; if Apply
             // cannot take focus, the general rules below decide.
-            if (confirmationChanged && _viewModel.State == OrganizeState.Preview && TryFocus(ApplyButton))
+            if (confirmationChanged && _viewModel.State == OrganizeState.Review && TryFocus(ApplyButton))
             {
                 return;
             }
@@ -162,20 +162,20 @@ public partial class OrganizeView : UserControl
 
             switch (_viewModel.State)
             {
-                case OrganizeState.Preview:
+                case OrganizeState.Review:
                     // Apply is tried first and Rescan only when Apply is hidden, disabled or
                     // refuses focus; the discard keeps the short-circuit chain as a statement.
                     _ = TryFocus(ApplyButton) || TryFocus(RescanButton);
                     break;
-                case OrganizeState.Failed:
+                case OrganizeState.Problem:
                     // The one control this step offers; without it Return has nothing to fall on.
                     TryFocus(ProblemRetryButton);
                     break;
-                case OrganizeState.Done:
+                case OrganizeState.Results:
                     // The primary button first; Start over if that one is not available.
                     _ = TryFocus(PrimaryButton) || TryFocus(StartOverButton);
                     break;
-                case OrganizeState.Question:
+                case OrganizeState.Start:
                     // The start screen waits on the folder itself: Return there scans, and the first
                     // keystroke edits the path.
                     TryFocus(FolderBox);
