@@ -36,7 +36,7 @@ public partial class MainWindow : Window
 
     private void OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
-        // Not marked handled, so a focused Cancel button still receives Esc as well.
+        // Not marked handled, so a Cancel button still answers Esc as well.
         if (e.Key == Key.Escape)
         {
             ViewModel?.RequestStop();
