@@ -22,7 +22,7 @@ public sealed class DesktopTests : IDisposable, IClipboardService, IFolderPicker
     {
         _folder = Directory.CreateDirectory(Path.Combine(_root, "Downloads")).FullName;
         _journal = Path.Combine(_root, "journal");
-        _engine = WindowsTidyEngine.Create(_journal, null);
+        _engine = WindowsTidyEngine.Create(_journal, new SteppingClock());
         _main = new MainViewModel(_engine, this, this, this, this, this, TimeProvider.System);
     }
 
@@ -204,4 +204,12 @@ public sealed class DesktopTests : IDisposable, IClipboardService, IFolderPicker
     public PathPresence Probe(string? path) => Path.Exists(path) ? PathPresence.Present : PathPresence.Absent;
 
     public Task<bool> ShowInExplorerAsync(string path) => Task.FromResult(true);
+
+    /// <summary>A clock a second on at every reading, so operations made in one test sort in the order they were made.</summary>
+    private sealed class SteppingClock : TimeProvider
+    {
+        private DateTimeOffset _now = DateTimeOffset.UtcNow;
+
+        public override DateTimeOffset GetUtcNow() => _now = _now.AddSeconds(1);
+    }
 }
