@@ -265,6 +265,7 @@ internal sealed class TidyEngine(ITidyFileSystem fileSystem, JournalStore journa
         var outcomes = new Dictionary<string, MoveOutcome>(StringComparer.Ordinal);
         var folders = new Dictionary<string, SubfolderReady>(StringComparer.OrdinalIgnoreCase);
         var status = OperationStatus.Completed;
+        var problem = false;
         PlannedMove? current = null;
         MoveAttempt? attempt = null;
         try
@@ -288,7 +289,7 @@ internal sealed class TidyEngine(ITidyFileSystem fileSystem, JournalStore journa
                     break;
                 }
 
-                if (stopOnFirstProblem && outcomes.Values.Any(outcome => outcome.State != MoveState.Succeeded))
+                if (stopOnFirstProblem && problem)
                 {
                     break;
                 }
@@ -312,11 +313,12 @@ internal sealed class TidyEngine(ITidyFileSystem fileSystem, JournalStore journa
                 }
 
                 outcomes[move.MoveId] = Outcome(move.MoveId, move.Source.Path, move.DestinationPath, attempt);
+                problem |= !attempt.Moved;
                 current = null;
                 progress?.Report(new TidyProgress(TidyStage.Applying, outcomes.Count, selected.Count, move.Source.Name));
             }
 
-            if (status == OperationStatus.Completed && (outcomes.Count < selected.Count || outcomes.Values.Any(outcome => outcome.State != MoveState.Succeeded)))
+            if (status == OperationStatus.Completed && (problem || outcomes.Count < selected.Count))
             {
                 status = OperationStatus.CompletedWithProblems;
             }
@@ -439,7 +441,8 @@ internal sealed class TidyEngine(ITidyFileSystem fileSystem, JournalStore journa
 
             using (writer)
             {
-                return Reverse(log, entries, folder, writer, progress, cancellationToken, Finish);
+                var (status, detail, outcomes, removed) = Reverse(log, entries, folder, writer, progress, cancellationToken);
+                return Finish(status, detail, outcomes, removed);
             }
         }
     }
@@ -448,9 +451,8 @@ internal sealed class TidyEngine(ITidyFileSystem fileSystem, JournalStore journa
     /// Moves each entry back when it is unchanged and its old name is free, then removes the
     /// category folders the run made once they are empty.
     /// </summary>
-    private static UndoResult Reverse(OperationLog log, List<EntryState> entries, IOrganizedFolder folder, OperationWriter writer,
-        IProgress<TidyProgress>? progress, CancellationToken cancellationToken,
-        Func<RunStatus, string, IReadOnlyList<MoveOutcome>?, IReadOnlyList<string>?, RejectionReason?, UndoResult> finish)
+    private static (RunStatus, string, List<MoveOutcome>, List<string>) Reverse(OperationLog log, List<EntryState> entries,
+        IOrganizedFolder folder, OperationWriter writer, IProgress<TidyProgress>? progress, CancellationToken cancellationToken)
     {
         var outcomes = new List<MoveOutcome>();
         var removed = new List<string>();
@@ -488,7 +490,7 @@ internal sealed class TidyEngine(ITidyFileSystem fileSystem, JournalStore journa
         }
         catch (JournalWriteException exception)
         {
-            return finish(RunStatus.JournalFailed, exception.Message + " Run 'tidy recover' to settle what was done.", outcomes, removed, null);
+            return (RunStatus.JournalFailed, exception.Message + " Run 'tidy recover' to settle what was done.", outcomes, removed);
         }
 
         var back = outcomes.Count(outcome => outcome.State == MoveState.Succeeded);
@@ -501,14 +503,14 @@ internal sealed class TidyEngine(ITidyFileSystem fileSystem, JournalStore journa
         })).ToList();
         if (canceled)
         {
-            return finish(RunStatus.Canceled, $"Stopped: {back} of {entries.Count} files moved back.", all, removed, null);
+            return (RunStatus.Canceled, $"Stopped: {back} of {entries.Count} files moved back.", all, removed);
         }
 
         return entries.Count == 0
-            ? finish(RunStatus.NothingToDo, "No file of this operation is still in its new place, so nothing was moved back.", all, removed, null)
+            ? (RunStatus.NothingToDo, "No file of this operation is still in its new place, so nothing was moved back.", all, removed)
             : back == entries.Count
-                ? finish(RunStatus.Completed, back == 1 ? "1 file moved back." : $"{back} files moved back.", all, removed, null)
-                : finish(RunStatus.CompletedWithProblems, $"{back} of {entries.Count} files moved back; the others were left where they are.", all, removed, null);
+                ? (RunStatus.Completed, back == 1 ? "1 file moved back." : $"{back} files moved back.", all, removed)
+                : (RunStatus.CompletedWithProblems, $"{back} of {entries.Count} files moved back; the others were left where they are.", all, removed);
     }
 
     private HistoryResult History(HistoryRequest request, CancellationToken cancellationToken)
