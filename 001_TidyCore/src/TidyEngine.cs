@@ -3,8 +3,9 @@
  * IOrganizedFolder it opens, and keeps its history in the JournalStore. Scan lists and describes
  * the folder's entries; Plan adds the category folders and the move access of each file and hands
  * everything to the Planner. Apply, Undo and Recover take the journal lock, so one change runs at a
- * time: Apply settles an earlier interrupted operation first, plans the folder again and refuses
- * when the plan is not the approved one, then journals every step before and after it is made.
+ * time: Apply refuses a plan that is not the approved one, settles an earlier interrupted operation
+ * first, refuses when the folder at the plan's path is no longer the plan's folder, then moves each
+ * selected file against its recorded identity, journaling every step before and after it is made.
  * Undo moves files back in the same journal file, and Recover settles every step whose outcome
  * was never recorded by looking where the file really is. History rebuilds operation records from
  * the journal files.
@@ -209,16 +210,9 @@ internal sealed class TidyEngine(ITidyFileSystem fileSystem, JournalStore journa
 
         using (folder)
         {
-            var fresh = Plan(folder, plan.Root.Path, plan.Options, progress, cancellationToken);
-            if (fresh.Plan is null)
+            if (folder.Root.VolumeSerialNumber != plan.Root.VolumeSerialNumber || folder.Root.FolderId != plan.Root.FolderId)
             {
-                return Refuse(RejectionReason.FolderUnavailable, fresh.StatusDetail ?? $"The folder cannot be used: {fresh.Status}.");
-            }
-
-            if (!string.Equals(fresh.Plan.PlanId, plan.PlanId, StringComparison.Ordinal))
-            {
-                return Refuse(RejectionReason.FolderChanged,
-                    "The folder changed since the plan was made, so the plan no longer describes it. Nothing was changed; plan again and review the new plan.");
+                return Refuse(RejectionReason.FolderChanged, "The folder at that path is not the one the plan was made for. Nothing was changed.");
             }
 
             if (selected.Count == 0)
@@ -411,6 +405,11 @@ internal sealed class TidyEngine(ITidyFileSystem fileSystem, JournalStore journa
             if (ids.FirstOrDefault(id => log.Entries.All(entry => entry.Move.MoveId != id)) is { } unknown)
             {
                 return Refuse(RejectionReason.UnknownMove, $"The operation has no move {DisplayText.Escape(unknown, 20)}. Nothing was moved back.");
+            }
+
+            if (ids.FirstOrDefault(id => entries.All(entry => entry.Move.MoveId != id)) is { } away)
+            {
+                return Refuse(RejectionReason.MoveNotReady, $"Move {DisplayText.Escape(away, 20)} is not in its new place, so it cannot be moved back. Nothing was moved back.");
             }
 
             entries = [.. entries.Where(entry => ids.Contains(entry.Move.MoveId))];

@@ -108,16 +108,45 @@ public sealed class EngineTests : IDisposable
 
         var unknown = await _engine.UndoAsync(new UndoRequest(applied.OperationId!) { MoveIds = ["m9999"] });
         Assert.Equal(RejectionReason.UnknownMove, unknown.Rejection);
+
+        var once = await _engine.UndoAsync(new UndoRequest(applied.OperationId!) { MoveIds = [first.MoveId] });
+        var again = await _engine.UndoAsync(new UndoRequest(applied.OperationId!) { MoveIds = [first.MoveId] });
+        Assert.Equal(RunStatus.Completed, once.Status);
+        Assert.Equal(RejectionReason.MoveNotReady, again.Rejection);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task A_saved_plan_moves_what_is_unchanged_and_leaves_a_changed_file(bool stopOnFirstProblem)
+    {
+        Put("a.pdf");
+        Put("b.jpg");
+        Put("c.mp3");
+        var plan = await Plan();
+        Put("new.zip");
+        File.AppendAllText(Path.Combine(_folder, "b.jpg"), " edited");
+
+        var result = await _engine.ApplyAsync(new ApplyRequest(plan, plan.PlanId) { StopOnFirstProblem = stopOnFirstProblem });
+
+        Assert.Equal(RunStatus.CompletedWithProblems, result.Status);
+        var outcomes = plan.Moves.ToDictionary(move => move.Source.Name, move => result.Outcomes.Single(outcome => outcome.MoveId == move.MoveId));
+        Assert.Equal(TidyProblem.FileChanged, outcomes["b.jpg"].Problem);
+        Assert.True(Has("b.jpg") && Has("new.zip"));
+        Assert.Equal(stopOnFirstProblem ? MoveState.NotAttempted : MoveState.Succeeded, outcomes["c.mp3"].State);
+        Assert.Equal(!stopOnFirstProblem, Has("Audio/c.mp3"));
     }
 
     [Fact]
-    public async Task Apply_refuses_a_wrong_id_and_a_changed_folder_and_moves_nothing()
+    public async Task Apply_refuses_a_wrong_id_and_a_replaced_folder_and_moves_nothing()
     {
         Put("a.pdf");
         var plan = await Plan();
 
         var wrong = await _engine.ApplyAsync(new ApplyRequest(plan, "0123456789abcdef0123456789abcdef"));
-        Put("new.jpg");
+        // The old folder is kept under another name, so the new one cannot reuse its file id.
+        Directory.Move(_folder, Path.Combine(_root, "old"));
+        Put("a.pdf");
         var changed = await Apply(plan);
 
         Assert.Equal(RejectionReason.PlanIdMismatch, wrong.Rejection);
