@@ -202,19 +202,13 @@ internal sealed class TidyEngine(ITidyFileSystem fileSystem, JournalStore journa
             return Refuse(RejectionReason.JournalUnavailable, recovery.StatusDetail ?? "The journal could not be written.");
         }
 
-        var opening = fileSystem.OpenFolder(plan.Root.Path, FolderAccess.Modify);
-        if (opening.Folder is not { } folder)
+        if (OpenSameFolder(plan.Root, "the plan was made for. Nothing was changed.", out var refusal, out var refusalDetail) is not { } folder)
         {
-            return Refuse(RejectionReason.FolderUnavailable, opening.Detail ?? $"The folder cannot be used: {opening.Status}.");
+            return Refuse(refusal, refusalDetail);
         }
 
         using (folder)
         {
-            if (folder.Root.VolumeSerialNumber != plan.Root.VolumeSerialNumber || folder.Root.FolderId != plan.Root.FolderId)
-            {
-                return Refuse(RejectionReason.FolderChanged, "The folder at that path is not the one the plan was made for. Nothing was changed.");
-            }
-
             if (selected.Count == 0)
             {
                 return Finish(RunStatus.NothingToDo, "No move in the plan is ready to apply. Nothing was changed.");
@@ -415,19 +409,13 @@ internal sealed class TidyEngine(ITidyFileSystem fileSystem, JournalStore journa
             entries = [.. entries.Where(entry => ids.Contains(entry.Move.MoveId))];
         }
 
-        var opening = fileSystem.OpenFolder(log.Folder.Path, FolderAccess.Modify);
-        if (opening.Folder is not { } folder)
+        if (OpenSameFolder(log.Folder, "the operation organised. Nothing was moved back.", out var refusal, out var refusalDetail) is not { } folder)
         {
-            return Refuse(RejectionReason.FolderUnavailable, opening.Detail ?? $"The folder cannot be used: {opening.Status}.");
+            return Refuse(refusal, refusalDetail);
         }
 
         using (folder)
         {
-            if (folder.Root.VolumeSerialNumber != log.Folder.VolumeSerialNumber || folder.Root.FolderId != log.Folder.FolderId)
-            {
-                return Refuse(RejectionReason.FolderChanged, "The folder at that path is not the one the operation organised. Nothing was moved back.");
-            }
-
             OperationWriter writer;
             try
             {
@@ -687,6 +675,31 @@ internal sealed class TidyEngine(ITidyFileSystem fileSystem, JournalStore journa
         return there.Status == LocateStatus.Unknown || here.Status == LocateStatus.Unknown
             ? (null, there.Detail ?? here.Detail)
             : (MoveState.ReconciledMissing, "The unchanged file is in neither place.");
+    }
+
+    /// <summary>
+    /// Opens the folder at root's path for changes when it is still that folder (same volume and
+    /// folder id), or says why it is refused; notOurs ends the detail for another folder.
+    /// </summary>
+    private IOrganizedFolder? OpenSameFolder(RootFolder root, string notOurs, out RejectionReason reason, out string detail)
+    {
+        var opening = fileSystem.OpenFolder(root.Path, FolderAccess.Modify);
+        reason = RejectionReason.FolderUnavailable;
+        detail = opening.Detail ?? $"The folder cannot be used: {opening.Status}.";
+        if (opening.Folder is not { } folder)
+        {
+            return null;
+        }
+
+        if (folder.Root.VolumeSerialNumber == root.VolumeSerialNumber && folder.Root.FolderId == root.FolderId)
+        {
+            return folder;
+        }
+
+        folder.Dispose();
+        reason = RejectionReason.FolderChanged;
+        detail = "The folder at that path is not the one " + notOurs;
+        return null;
     }
 
     /// <summary>Takes the journal lock, or says why it cannot be taken.</summary>
