@@ -1,7 +1,7 @@
 /*
  * Defines the request that asks for an earlier operation to be reversed, chosen by operation id
  * and optionally by move ids, and the result that reports a run status, per-move outcomes and
- * removed folders; MoveIds has no initializer, so it is null when the caller does not set it.
+ * removed folders; MoveIds is empty when the caller does not set it.
  */
 using System.Collections.Generic;
 
@@ -12,7 +12,7 @@ public sealed record UndoRequest(string OperationId)
 {
     /// <summary>Restore only these moves. Empty means every move the operation
     /// applied.</summary>
-    public IReadOnlyList<string> MoveIds { get; init; }
+    public IReadOnlyList<string> MoveIds { get; init; } = System.Array.Empty<string>();
 }
 
 /// <summary>

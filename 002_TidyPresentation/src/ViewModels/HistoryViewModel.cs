@@ -9,6 +9,7 @@
  * resumes on the captured context, so all state is changed there.
  */
 using System.Collections.Concurrent;
+using System.ComponentModel;
 using Tidy.Contracts;
 using Tidy.Presentation.Formatting;
 using Tidy.Presentation.Mvvm;
@@ -132,7 +133,7 @@ public sealed class HistoryViewModel : ObservableObject, IDisposable
         // The gate is shared, so another activity taking or releasing it changes what the
         // predicates return here. Re-evaluating on every gate change keeps Undo, Confirm and
         // Recover in step.
-        _gate.PropertyChanged += (_, _) => RefreshCommands();
+        _gate.PropertyChanged += OnGateChanged;
     }
 
     // -- State -----------------------------------------------------------
@@ -917,8 +918,12 @@ public sealed class HistoryViewModel : ObservableObject, IDisposable
             _gate.Exit();
         }
 
-        // The journal is read again from disk and the selection follows the operation.
-        await RefreshAsync(operationId).ConfigureAwait(true);
+        // The journal is read again from disk and the selection follows the operation, unless
+        // the window was disposed while the run went on.
+        if (!_disposed)
+        {
+            await RefreshAsync(operationId).ConfigureAwait(true);
+        }
     }
 
     /// <summary>Stops a running undo or recovery after the item it is on.</summary>
@@ -998,8 +1003,12 @@ public sealed class HistoryViewModel : ObservableObject, IDisposable
         }
 
         // Reading again after the gate is released shows the recorded states. With no select, the
-        // current selection is kept while it is still listed.
-        await RefreshAsync().ConfigureAwait(true);
+        // current selection is kept while it is still listed. A window disposed meanwhile reads
+        // nothing.
+        if (!_disposed)
+        {
+            await RefreshAsync().ConfigureAwait(true);
+        }
     }
 
     // -- Shell --------------------------------------------------------
@@ -1072,6 +1081,8 @@ public sealed class HistoryViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(ShowsUndoUnavailable));
     }
 
+    private void OnGateChanged(object? sender, PropertyChangedEventArgs e) => RefreshCommands();
+
     private void RefreshCommands()
     {
         // The two dismiss commands have no predicate, so they are not refreshed here.
@@ -1099,6 +1110,8 @@ public sealed class HistoryViewModel : ObservableObject, IDisposable
 
         // The flag is set first, so RefreshAsync, UndoAsync and RecoverAsync throw from here on.
         _disposed = true;
+        // The gate outlives this view model, so it must stop holding and refreshing it.
+        _gate.PropertyChanged -= OnGateChanged;
         try
         {
             // Cancels any run in progress; that run's own finally still releases the gate and

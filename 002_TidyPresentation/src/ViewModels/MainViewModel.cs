@@ -47,8 +47,14 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         History = new HistoryViewModel(engine, probe, clipboard, Gate, Feedback, time);
 
         // Fire starts the refresh without awaiting it, so whatever raised the event is not held up
-        // while History reloads.
-        Organize.JournalChanged += (_, _) => Fire(History.RefreshAsync());
+        // while History reloads. An apply that ends after Dispose refreshes nothing.
+        Organize.JournalChanged += (_, _) =>
+        {
+            if (!_disposed)
+            {
+                Fire(History.RefreshAsync());
+            }
+        };
         // Undo is reachable from every surface that has history in it (DESIGN.md §10.2): a finished run
         // opens the same preview sheet that a history row does.
         Organize.UndoRequested += (_, operationId) =>

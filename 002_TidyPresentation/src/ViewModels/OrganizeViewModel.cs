@@ -9,6 +9,7 @@
  * change asks all commands again whether they can run, and undo requests and history changes leave
  * through events.
  */
+using System.ComponentModel;
 using Tidy.Contracts;
 using Tidy.Presentation.Formatting;
 using Tidy.Presentation.Input;
@@ -117,7 +118,7 @@ public sealed class OrganizeViewModel : ObservableObject, IDisposable
 
         // Another operation can start or finish while this screen is shown, so the buttons are
         // asked again whenever the gate changes.
-        _gate.PropertyChanged += (_, _) => RefreshCommands();
+        _gate.PropertyChanged += OnGateChanged;
     }
 
     /// <summary>Raised when the person asks to undo the completed operation.</summary>
@@ -285,6 +286,7 @@ public sealed class OrganizeViewModel : ObservableObject, IDisposable
                 OnPropertyChanged(nameof(IsBusy));
                 OnPropertyChanged(nameof(CanChangeOptions));
                 OnPropertyChanged(nameof(ShowsProgress));
+                OnPropertyChanged(nameof(ExplorerTarget));
                 RefreshCommands();
             }
         }
@@ -484,8 +486,11 @@ public sealed class OrganizeViewModel : ObservableObject, IDisposable
 
     // Starting a scan -------------------------------------------------------
 
-    /// <summary>Scans whatever is in the box.</summary>
-    public Task ScanTypedFolderAsync() => ScanTextAsync(FolderText, exact: false);
+    /// <summary>Scans whatever is in the box; while the box still shows the scanned folder's name,
+    /// that folder is scanned again.</summary>
+    public Task ScanTypedFolderAsync() => _scannedPath is { } scanned && FolderText == PathText.LastSegment(scanned)
+        ? ScanTextAsync(scanned, exact: true)
+        : ScanTextAsync(FolderText, exact: false);
 
     /// <summary>
     /// Scans one dropped folder and explains the rest of a multi-drop.
@@ -565,7 +570,7 @@ public sealed class OrganizeViewModel : ObservableObject, IDisposable
         // later is then refused by CompleteScan or by the identity check in the progress callback.
         _scan?.Cancel();
 
-        var run = new ScanRun();
+        using var run = new ScanRun();
         _scan = run;
         _scannedPath = path;
         State = OrganizeState.Scanning;
@@ -596,8 +601,13 @@ public sealed class OrganizeViewModel : ObservableObject, IDisposable
         {
             // This handler runs only when this run's own token was cancelled, by Stop, a newer
             // scan, StartOver or Dispose. Any other cancellation falls through to the next
-            // handler.
-            Announce("Scan stopped. Nothing was changed.", null, Tone.Info);
+            // handler. Stop and a newer scan speak for themselves, so only a scan still current
+            // announces here.
+            if (CompleteScan(run))
+            {
+                Announce("Scan stopped. Nothing was changed.", null, Tone.Info);
+            }
+
             return;
         }
         catch (Exception defect) when (defect is not OutOfMemoryException)
@@ -1202,6 +1212,8 @@ public sealed class OrganizeViewModel : ObservableObject, IDisposable
         };
     }
 
+    private void OnGateChanged(object? sender, PropertyChangedEventArgs e) => RefreshCommands();
+
     private void RefreshCommands()
     {
         // Every command with a condition is asked again. DismissNoticeCommand has no condition, so
@@ -1289,6 +1301,8 @@ public sealed class OrganizeViewModel : ObservableObject, IDisposable
         }
 
         _disposed = true;
+        // The gate outlives this view model, so it must stop holding and refreshing it.
+        _gate.PropertyChanged -= OnGateChanged;
         _scan?.Cancel();
         _scan = null;
         // The apply's run itself is disposed by the finally block of ApplyApprovedPlanAsync once

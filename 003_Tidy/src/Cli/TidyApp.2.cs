@@ -393,11 +393,10 @@ internal static partial class TidyApp
 
         internal async Task<int> Undo(ITidyEngine engine, CancellationToken cancellationToken)
         {
-            // Target is the id of the run to undo; an empty move-id list is sent as null, as in
-            // Apply.
+            // Target is the id of the run to undo; an empty move-id list means every move.
             var request = new UndoRequest(options.Target!)
             {
-                MoveIds = options.MoveIds.Count > 0 ? options.MoveIds : null,
+                MoveIds = options.MoveIds,
             };
             var result = await engine.UndoAsync(request, null, cancellationToken);
             await Write(result, () => human.Undo(result));

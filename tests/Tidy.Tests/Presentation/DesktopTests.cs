@@ -48,6 +48,10 @@ public sealed class DesktopTests : IDisposable, IClipboardService, IFolderPicker
         organize.FolderText = _folder;
 
         await organize.ScanTypedFolderAsync();
+        Assert.Equal("Downloads", organize.FolderText);
+        // Scanning again with the box untouched scans the same folder, not its bare name.
+        await organize.ScanTypedFolderAsync();
+        Assert.Null(organize.FolderError);
         Assert.Equal(OrganizeState.Review, organize.State);
         organize.ApplyCommand.Execute(null);
         Assert.True(organize.IsConfirming);
@@ -124,6 +128,15 @@ public sealed class DesktopTests : IDisposable, IClipboardService, IFolderPicker
         Assert.True(history.ShowsUndoResult);
         Assert.Equal(UndoState.Undone, history.Detail!.Record.Undo);
         Assert.True(Has("a.pdf") && Has("Images/b.jpg"));
+
+        // The window closed while an undo runs: the run ends without reading the journal again.
+        history.SelectedOperation = history.Operations[0];
+        await Until(() => history.Detail?.OperationId != first.OperationId && !history.IsLoadingDetail);
+        await history.OpenUndoAsync();
+        var undoing = history.UndoAsync();
+        history.Dispose();
+        await undoing;
+        Assert.False(_main.Gate.IsBusy);
     });
 
     [Fact]

@@ -1,8 +1,8 @@
 /*
  * Classifies a path as present, absent or unreachable. Blank or relative paths count as
- * unreachable without touching the disk. Otherwise the attributes of the path's long-path form are
- * read: success means present, a not-found exception means absent, and other I/O, access, argument
- * or format errors mean unreachable.
+ * unreachable without touching the disk. Otherwise the path is normalised and the attributes of
+ * its long-path form are read: success means present, a not-found exception means absent, and
+ * other I/O, access, argument or format errors mean unreachable.
  */
 using System.IO;
 using Tidy.Presentation.Services;
@@ -22,7 +22,7 @@ internal sealed class FileSystemPathProbe : IPathProbe
 
         try
         {
-            _ = File.GetAttributes(ExtendedLength(path));
+            _ = File.GetAttributes(ExtendedLength(Path.GetFullPath(path)));
             return PathPresence.Present;
         }
         catch (Exception exception) when (exception is FileNotFoundException or DirectoryNotFoundException)
@@ -37,7 +37,8 @@ internal sealed class FileSystemPathProbe : IPathProbe
     }
 
     /// <summary>Prefixes \\?\ (or \\?\UNC\ for shares) so paths longer than MAX_PATH can be probed;
-    /// a path that already carries the prefix is returned unchanged.</summary>
+    /// a path that already carries the prefix is returned unchanged. The prefix turns off
+    /// normalisation, so the path given must already be normalised.</summary>
     internal static string ExtendedLength(string path)
     {
         if (path.StartsWith(@"\\?\", StringComparison.Ordinal))
