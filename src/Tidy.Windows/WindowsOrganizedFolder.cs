@@ -268,12 +268,12 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
 
         // The same rights a move needs from the file itself - deleting it under its
         // old name and reading it - so a file it could not move later is caught now.
-        const uint FileAccess = Ntdll.Delete | Ntdll.FileReadAttributes;
+        const uint FileAccessRights = Ntdll.Delete | Ntdll.FileReadAttributes;
 
         // Asks for delete and read-attributes, the rights Move later uses, while sharing
         // everything. The probe therefore fails only where permissions or another program's share
         // mode would also stop the move.
-        int opened = Ntdll.Open(_root, name, FileAccess,
+        int opened = Ntdll.Open(_root, name, FileAccessRights,
             Ntdll.FileShareRead | Ntdll.FileShareWrite | Ntdll.FileShareDelete, Ntdll.FileOpen,
             Ntdll.FileOpenReparsePoint | Ntdll.FileNonDirectoryFile, out var handle, out _);
         // The handle is used only for its open status, so it is released at once, whether or not
@@ -507,10 +507,10 @@ internal sealed class WindowsOrganizedFolder : IOrganizedFolder
             // When the identities differ, the out flag chooses the message: set means the same
             // file changed size or last-write time, clear means a different file now holds the
             // name.
-            if (!Handles.Matches(current, expected, out bool sizeMdifies))
+            if (!Handles.Matches(current, expected, out bool sizeModified))
             {
                 return MoveAttempt.Failed(TidyProblem.FileChanged,
-                    sizeMdifies
+                    sizeModified
                         ? "The file was changed (its size or last-write time differ) since Tidy "
                         + "recorded it, so it was not moved."
                         : "A different file now has this name, so it was not moved.");
