@@ -39,7 +39,7 @@ catch (Exception exception)
 {
     await Console.Error.WriteLineAsync("tidy: internal error: " + exception.GetType().Name + ": " + DisplayText.Escape(exception.Message, 1024));
     await Console.Error.WriteLineAsync("tidy: if files were being moved, run 'tidy recover' and then 'tidy history' to see exactly what was done.");
-    return 1;
+    return ExitCodes.InternalError;
 }
 
 // Drops everything from the first '+', so '1.2.3+abc' becomes '1.2.3'; without the attribute the
