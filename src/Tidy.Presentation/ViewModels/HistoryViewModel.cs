@@ -525,7 +525,7 @@ public sealed class HistoryViewModel : ObservableObject, IDisposable
             // captured context, where all the properties below are set. The limit of 100 matches
             // JournalLimitNote.
             result = await Task.Run(
-                () => _engine.GetHistoryAsync(new HistoryRequest { Limit = 100 })).ConfigureAwait(true);
+                () => _engine.GetHistoryAsync(new HistoryRequest { Limit = Wording.JournalOperationLimit })).ConfigureAwait(true);
         }
         catch (Exception fault) when (fault is not OutOfMemoryException)
         {

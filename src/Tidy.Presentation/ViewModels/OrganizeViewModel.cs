@@ -520,7 +520,7 @@ public sealed class OrganizeViewModel : ObservableObject, IDisposable
         {
             ShowNotice(
                 $"{usable.Count} items were dropped. Tidy organises one folder at a time, so it is "
-                    + $"scanning the first: {DisplayText.Reveal(PathText.LastSegment(usable[0]), 300)}.",
+                    + $"scanning the first: {DisplayText.Reveal(PathText.LastSegment(usable[0]), DisplayText.NameMaximumLength)}.",
                 Tone.Info);
         }
 
@@ -1181,7 +1181,7 @@ public sealed class OrganizeViewModel : ObservableObject, IDisposable
     {
         ArgumentNullException.ThrowIfNull(report);
 
-        var item = DisplayText.Reveal(report.CurrentItem, 300);
+        var item = DisplayText.Reveal(report.CurrentItem, DisplayText.NameMaximumLength);
         // The shown count is one past Completed and capped at Total. Completed 4 of 10 reads "5 of
         // 10", and Completed 10 of 10 reads "10 of 10", not 11. Without a total, the count is
         // empty.
