@@ -13,7 +13,7 @@ namespace Tidy.Contracts;
 
 /// <summary>
 /// The record of one file or folder that was found.
-/// Serves both Slice 1 (listing) and Slice 2 (classification).
+/// Serves both listing and classification.
 /// </summary>
 public sealed record FileRecord
 {

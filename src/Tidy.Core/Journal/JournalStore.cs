@@ -280,7 +280,7 @@ public sealed partial class JournalStore
                     // every journal begins with its full intent.
                     writer.Write(new JournalRecord
                     {
-                        Type = "operation",
+                        Type = RecordTypes.Operation,
                         OperationId = operationId,
                         PlanId = planId,
                         Folder = folder,

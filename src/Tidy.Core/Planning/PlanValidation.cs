@@ -161,7 +161,7 @@ internal static partial class PlanValidation
     {
         // Tries each counter in turn, making at most 98 calls to WithSuffix, so a name with
         // counter 100 or higher is rejected.
-        for (var counter = 2; counter <= 99; counter++)
+        for (var counter = 2; counter <= Planner.MaximumSuffix; counter++)
         {
             if (string.Equals(destination, NamePolicy.WithSuffix(source, counter), StringComparison.Ordinal))
             {

@@ -219,7 +219,7 @@ internal static class Planner
 
         var plan = new TidyPlan
         {
-            ContractVersion = 1,
+            ContractVersion = TidyContract.Version,
             PlanId = string.Empty,
             CreatedUtc = createdUtc,
             Root = root,
