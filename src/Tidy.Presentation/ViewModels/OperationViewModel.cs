@@ -22,8 +22,8 @@ public sealed class OperationViewModel
     {
         Record = record;
         StartedText = format.ShortTimestamp(record.StartedUtc);
-        FolderPath = DisplayText.Reveal(record.FolderPath, 4096);
-        FolderName = DisplayText.Reveal(PathText.LastSegment(record.FolderPath), 300);
+        FolderPath = DisplayText.Reveal(record.FolderPath, DisplayText.DefaultMaximumLength);
+        FolderName = DisplayText.Reveal(PathText.LastSegment(record.FolderPath), DisplayText.NameMaximumLength);
         Status = Wording.OperationLabel(record.Status);
         Undo = Wording.UndoLabel(record.Undo);
         CountsText = OperationDetailViewModel.Counts(record, format);
@@ -67,13 +67,13 @@ public sealed class OperationDetailViewModel
         Record = record;
         Status = Wording.OperationLabel(record.Status);
         Undo = Wording.UndoLabel(record.Undo);
-        FolderPath = DisplayText.Reveal(record.FolderPath, 4096);
-        FolderName = DisplayText.Reveal(PathText.LastSegment(record.FolderPath), 300);
+        FolderPath = DisplayText.Reveal(record.FolderPath, DisplayText.DefaultMaximumLength);
+        FolderName = DisplayText.Reveal(PathText.LastSegment(record.FolderPath), DisplayText.NameMaximumLength);
         StartedText = format.Timestamp(record.StartedUtc);
         // A missing end time shows as words rather than as an empty field.
         EndedText = record.EndedUtc is { } ended ? format.Timestamp(ended) : "Not recorded";
         CountsText = Counts(record, format);
-        var engineDetail = DisplayText.Reveal(record.Detail, 4096);
+        var engineDetail = DisplayText.Reveal(record.Detail, DisplayText.DefaultMaximumLength);
         Explanation = Wording.OperationExplanation(record.Status);
         // Empty engine detail becomes null, so HasEngineDetail hides the line instead of showing a
         // blank one.
@@ -81,7 +81,7 @@ public sealed class OperationDetailViewModel
         FoldersCreatedText = record.FoldersCreated.Count == 0
             ? "None"
             : string.Join(", ", record.FoldersCreated.Select(
-                name => DisplayText.Reveal(name, 300)));
+                name => DisplayText.Reveal(name, DisplayText.NameMaximumLength)));
         // Each entry row resolves its paths against the operation's folder, so From and To are
         // shown relative to it.
         var entries = new List<JournalEntryRowViewModel>();
@@ -212,12 +212,12 @@ public sealed class JournalEntryRowViewModel
     internal JournalEntryRowViewModel(JournalEntry entry, string rootPath)
     {
         Entry = entry;
-        Name = DisplayText.Reveal(PathText.LastSegment(entry.SourcePath), 300);
-        From = DisplayText.Reveal(PathText.RelativeTo(entry.SourcePath, rootPath), 4096);
-        To = DisplayText.Reveal(PathText.RelativeTo(entry.DestinationPath, rootPath), 4096);
+        Name = DisplayText.Reveal(PathText.LastSegment(entry.SourcePath), DisplayText.NameMaximumLength);
+        From = DisplayText.Reveal(PathText.RelativeTo(entry.SourcePath, rootPath), DisplayText.DefaultMaximumLength);
+        To = DisplayText.Reveal(PathText.RelativeTo(entry.DestinationPath, rootPath), DisplayText.DefaultMaximumLength);
         State = Wording.MoveStateLabel(entry.State);
         Problem = entry.Problem is { } problem ? Wording.ProblemLabel(problem) : null;
-        var detail = DisplayText.Reveal(entry.Detail, 4096);
+        var detail = DisplayText.Reveal(entry.Detail, DisplayText.DefaultMaximumLength);
         // The journal's own detail wins. Without it, the state's general explanation is used, and
         // an empty explanation becomes null so that HasDetail stays false.
         Detail = string.IsNullOrEmpty(detail) ? NullIfEmpty(Wording.MoveStateExplanation(entry.State)) : detail;
@@ -228,7 +228,7 @@ public sealed class JournalEntryRowViewModel
         {
             UndoState = Wording.MoveStateLabel(undoState, undo: true);
             UndoProblem = entry.UndoProblem is { } undoProblem ? Wording.ProblemLabel(undoProblem) : null;
-            var undoDetail = DisplayText.Reveal(entry.UndoDetail, 4096);
+            var undoDetail = DisplayText.Reveal(entry.UndoDetail, DisplayText.DefaultMaximumLength);
             var undoCause = string.IsNullOrEmpty(undoDetail) ? NullIfEmpty(Wording.MoveStateExplanation(undoState, true)) : undoDetail;
 
             // The next step is its own line (the right answer to the result shown), and when it carries the

@@ -42,7 +42,7 @@ public sealed class PlanViewModel
         var ready = plan.Moves.Where(move => move.Readiness == MoveReadiness.Ready).ToList();
         var blocked = plan.Moves.Count - ready.Count;
         var folders = ready.Select(move => move.DestinationFolder).Distinct(StringComparer.OrdinalIgnoreCase).Count();
-        var folderName = DisplayText.Reveal(PathText.LastSegment(plan.Root.Path), 300);
+        var folderName = DisplayText.Reveal(PathText.LastSegment(plan.Root.Path), DisplayText.NameMaximumLength);
 
         // Example: "Plan for Downloads: 12 files ready to move, 1 file will not be moved, 4 items
         // left where they are. Nothing has been moved yet."

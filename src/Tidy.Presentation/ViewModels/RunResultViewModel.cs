@@ -150,8 +150,8 @@ public sealed class RunResultViewModel
         // The engine's status detail is passed through DisplayText.Reveal with a 4,096-character
         // cap. OperationText exists only when the journal gave an operation id, and that id is
         // what CanUndo needs.
-        var viewModel = new RunResultViewModel(false, result.Status, title, tone, guidance,
-            DisplayText.Reveal(result.StatusDetail, 4096, allowLineBreaks: false))
+        return new RunResultViewModel(false, result.Status, title, tone, guidance,
+            DisplayText.Reveal(result.StatusDetail, DisplayText.DefaultMaximumLength, allowLineBreaks: false))
         {
             OperationId = result.OperationId,
             OperationText = result.OperationId is null ? null : $"Recorded in History as operation {result.OperationId}.",
@@ -163,7 +163,6 @@ public sealed class RunResultViewModel
             Outcomes = [.. result.Outcomes.Select(outcome => new OutcomeRowViewModel(outcome, rootPath, undo: false))],
             DurationText = result.Status == RunStatus.Rejected ? null : $"Took {format.Duration(result.Duration)}",
         };
-        return viewModel;
     }
 
     /// <summary>
@@ -216,11 +215,11 @@ public sealed class RunResultViewModel
         string? folders = result.FoldersRemoved.Count == 0
             ? null
             : "Removed the empty folders Tidy had created: " +
-              string.Join(", ", result.FoldersRemoved.Select(name => DisplayText.Reveal(name, 300, false))) + ".";
+              string.Join(", ", result.FoldersRemoved.Select(name => DisplayText.Reveal(name, DisplayText.NameMaximumLength, false))) + ".";
 
         // OperationId is kept for reference, but CanUndo stays false because IsUndo is true.
-        var viewModel = new RunResultViewModel(true, result.Status, title, tone, guidance,
-            DisplayText.Reveal(result.StatusDetail, 4096, allowLineBreaks: false))
+        return new RunResultViewModel(true, result.Status, title, tone, guidance,
+            DisplayText.Reveal(result.StatusDetail, DisplayText.DefaultMaximumLength, allowLineBreaks: false))
         {
             OperationId = result.OperationId,
             Moved = counts.Moved,
@@ -232,7 +231,6 @@ public sealed class RunResultViewModel
             FoldersRemovedText = folders,
             DurationText = result.Status == RunStatus.Rejected ? null : $"Took {format.Duration(result.Duration)}",
         };
-        return viewModel;
     }
 
     /// <summary>
@@ -250,7 +248,7 @@ public sealed class RunResultViewModel
             tone: Tone.Danger,
             guidance: (undo ? "Tidy cannot show what the undo did." : "Tidy cannot show what the run did.") +
                       " Tidy records each move before it makes it, so History shows what happened. If a file was being moved at that moment, it shows as interrupted, and Check now finds out where it is.",
-            detail: DisplayText.Reveal($"{exception.GetType().Name}: {exception.Message}", 4096, allowLineBreaks: false));
+            detail: DisplayText.Reveal($"{exception.GetType().Name}: {exception.Message}", DisplayText.DefaultMaximumLength, allowLineBreaks: false));
     }
 
     /// <summary>
@@ -295,10 +293,10 @@ public sealed class RunResultViewModel
         {
             // The apply wording points to History, because the apply screen has no Check now of
             // its own.
-            string anotherApp = undo ? "choose Check now" : "choose Check now in History";
+            string checkNow = undo ? "choose Check now" : "choose Check now in History";
             sentences.Add(counts.Unknown == 1
-                ? $"For 1 file, the outcome is not known yet; to find out where it is, {anotherApp}."
-                : $"For {format.Number(counts.Unknown)} files, the outcome is not known yet; to find out where they are, {anotherApp}.");
+                ? $"For 1 file, the outcome is not known yet; to find out where it is, {checkNow}."
+                : $"For {format.Number(counts.Unknown)} files, the outcome is not known yet; to find out where they are, {checkNow}.");
         }
         // Reached when nothing needs attention: either no outcomes came back at all (Moved is 0),
         // or every file moved but the status was still CompletedWithProblems or not a full success.
@@ -384,9 +382,9 @@ public sealed class OutcomeRowViewModel
         // During undo the file sits at ToPath before moving back, so that path supplies the name.
         // During apply the name comes from FromPath.
         string primaryPath = undo ? outcome.ToPath : outcome.FromPath;
-        Name = DisplayText.Reveal(PathText.LastSegment(primaryPath), 300, allowLineBreaks: false);
-        From = DisplayText.Reveal(PathText.RelativeTo(outcome.FromPath, rootPath), 4096, allowLineBreaks: false);
-        To = DisplayText.Reveal(PathText.RelativeTo(outcome.ToPath, rootPath), 4096, allowLineBreaks: false);
+        Name = DisplayText.Reveal(PathText.LastSegment(primaryPath), DisplayText.NameMaximumLength, allowLineBreaks: false);
+        From = DisplayText.Reveal(PathText.RelativeTo(outcome.FromPath, rootPath), DisplayText.DefaultMaximumLength, allowLineBreaks: false);
+        To = DisplayText.Reveal(PathText.RelativeTo(outcome.ToPath, rootPath), DisplayText.DefaultMaximumLength, allowLineBreaks: false);
 
         Problem = outcome.Problem is { } problem ? Wording.ProblemLabel(problem) : null;
         // A Succeeded move that still carries a problem gets its own Warning label. All other
@@ -396,16 +394,15 @@ public sealed class OutcomeRowViewModel
             : Wording.MoveStateLabel(outcome.State, undo);
 
         // The engine's own wording when it gave one; Tidy's rendering otherwise.
-        string engine = DisplayText.Reveal(outcome.Detail, 4096, allowLineBreaks: false);
+        string engine = DisplayText.Reveal(outcome.Detail, DisplayText.DefaultMaximumLength, allowLineBreaks: false);
         // Detail is never an empty string: it is either the engine's text, Tidy's explanation for
         // the state, or null when that explanation is empty.
         Detail = string.IsNullOrEmpty(engine) ? NullIfEmpty(Wording.MoveStateExplanation(outcome.State, undo)) : engine;
         // Guidance only appears for a Failed outcome that names a problem.
-        string? guidance = outcome.State == MoveState.Failed && outcome.Problem is { } skipped
+        Guidance = outcome.State == MoveState.Failed && outcome.Problem is { } skipped
             ? Wording.ProblemGuidance(skipped, undo)
             : null;
         // When the detail only repeats the guidance, keep it once.
-        Guidance = guidance;
         // The check is a case-insensitive substring test. For example, a detail of "file is open"
         // inside the guidance "The file is open elsewhere; close it and retry" is dropped so the
         // same words are not shown twice.

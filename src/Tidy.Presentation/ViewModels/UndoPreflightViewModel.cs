@@ -190,9 +190,9 @@ public sealed class UndoPreflightViewModel
             candidates.Add(entry.MoveId);
             var destination = probe.Probe(entry.DestinationPath);
             var source = probe.Probe(entry.SourcePath);
-            var name = DisplayText.Reveal(PathText.LastSegment(entry.SourcePath), 300);
+            var name = DisplayText.Reveal(PathText.LastSegment(entry.SourcePath), DisplayText.NameMaximumLength);
             var where = DisplayText.Reveal(
-                PathText.RelativeTo(entry.DestinationPath, record.FolderPath), 4096);
+                PathText.RelativeTo(entry.DestinationPath, record.FolderPath), DisplayText.DefaultMaximumLength);
 
             // The destination is gone but the original name is occupied, which may mean the file
             // is already back, so this row is advisory rather than a conflict.
@@ -236,7 +236,7 @@ public sealed class UndoPreflightViewModel
             }
         }
 
-        var folderName = DisplayText.Reveal(PathText.LastSegment(record.FolderPath), 300);
+        var folderName = DisplayText.Reveal(PathText.LastSegment(record.FolderPath), DisplayText.NameMaximumLength);
         return new UndoPreflightViewModel(
             record.OperationId, candidates, rows, notMoved, alreadyBack, unknown, folderName, format, note);
     }
