@@ -13,7 +13,7 @@ public sealed record HistoryRequest
 
     /// <summary>
     /// Carry each operation's journal entries instead of only its summary line –
-    /// the recovery story (PLAN.md §"History and rollback"). The API serves one
+    /// the recovery story. The API serves one
     /// page of entries per operation; ask for one id to page through one operation.
     /// </summary>
     public bool IncludeEntries { get; init; }

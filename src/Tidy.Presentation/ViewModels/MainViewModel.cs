@@ -15,8 +15,8 @@ using Tidy.Presentation.Services;
 
 namespace Tidy.Presentation.ViewModels;
 
-/// <summary>The window's single shared state (DESIGN.md §4.3): one mutation gate, and at most one complete
-/// organising flow — the desktop counterpart of the console's ADR-010 plan lock.</summary>
+/// <summary>The window's single shared state: one mutation gate, and at most one complete
+/// organising flow — the desktop counterpart of the console's plan lock.</summary>
 public sealed class MainViewModel : ObservableObject, IDisposable
 {
     private Page _page;
@@ -55,7 +55,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
                 Fire(History.RefreshAsync());
             }
         };
-        // Undo is reachable from every surface that has history in it (DESIGN.md §10.2): a finished run
+        // Undo is reachable from every surface that has history in it: a finished run
         // opens the same preview sheet that a history row does.
         Organize.UndoRequested += (_, operationId) =>
         {
@@ -86,11 +86,11 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         };
     }
 
-    /// <summary>The ephemeral notice area every page shows (DESIGN.md §7.4), above its first heading.</summary>
+    /// <summary>The ephemeral notice area every page shows, above its first heading.</summary>
     public Feedback Feedback { get; }
 
     /// <summary>The activities that move files — hosts bind to this so a second write is impossible, not
-    /// merely discouraged (ADR-014 §D3, §D4).</summary>
+    /// merely discouraged.</summary>
     public MutationGate Gate { get; }
 
     public OrganizeViewModel Organize { get; }
@@ -98,7 +98,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     public HistoryViewModel History { get; }
 
     /// <summary>Which page is shown. Navigating does not disturb a scan, preview or undo preflight, so
-    /// returning to Organise continues where the user was (DESIGN.md §7.2).</summary>
+    /// returning to Organise continues where the user was.</summary>
     public Page Page
     {
         get => _page;
@@ -135,7 +135,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     };
 
     /// <summary>What to tell the user about an organise run Tidy found interrupted, wherever they are; null
-    /// when none needs recovery (DESIGN.md §10.6).</summary>
+    /// when none needs recovery.</summary>
     public string? RecoveryNotice => History.RecoveryNotice;
 
     /// <summary>True on the Organise page only: on History, the same operation is already in full view there.</summary>
@@ -154,7 +154,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         ArgumentNullException.ThrowIfNull(options);
 
         // History opens first so a run Tidy finds half-done is announced on the very first frame rather than
-        // after it (DESIGN.md §10.6).
+        // after it.
         await History.RefreshAsync().ConfigureAwait(true);
 
         var folder = options.Folder;
@@ -166,7 +166,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         }
     }
 
-    /// <summary>The window-level Stop (Esc, DESIGN.md §15.2): asks whichever page is moving files to stop.</summary>
+    /// <summary>The window-level Stop (Esc): asks whichever page is moving files to stop.</summary>
     public void RequestStop()
     {
         // Applying belongs to Organize, and undoing or recovering belongs to History; any other

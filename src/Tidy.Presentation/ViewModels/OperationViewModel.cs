@@ -14,7 +14,7 @@ using Tidy.Presentation.Formatting;
 
 namespace Tidy.Presentation.ViewModels;
 
-/// <summary>One history list row, showing a fixed byte-count window of every path (DESIGN.md §14.10): the
+/// <summary>One history list row, showing a fixed byte-count window of every path: the
 /// list is a window into the journal, not a precomputed copy of it.</summary>
 public sealed class OperationViewModel
 {
@@ -58,7 +58,7 @@ public sealed class OperationViewModel
     public override string ToString() => AccessibleText;
 }
 
-/// <summary>One operation reopened from its journal (DESIGN.md §10.3, §10.4): status headline, counts,
+/// <summary>One operation reopened from its journal: status headline, counts,
 /// folders, the per-entry movements, and — on its own question — a later undo.</summary>
 public sealed class OperationDetailViewModel
 {
@@ -167,7 +167,7 @@ public sealed class OperationDetailViewModel
 
     public bool CanUndo { get; }
 
-    /// <summary>Shown under a disabled Undo button, so it never looks broken (DESIGN.md §10.3).</summary>
+    /// <summary>Shown under a disabled Undo button, so it never looks broken.</summary>
     public string? UndoUnavailableReason { get; }
 
     public string UndoButtonText { get; }
@@ -206,7 +206,7 @@ public sealed class OperationDetailViewModel
     }
 }
 
-/// <summary>One row of an operation's ordered journal (DESIGN.md §10.4, §14.10).</summary>
+/// <summary>One row of an operation's ordered journal.</summary>
 public sealed class JournalEntryRowViewModel
 {
     internal JournalEntryRowViewModel(JournalEntry entry, string rootPath)
@@ -271,14 +271,13 @@ public sealed class JournalEntryRowViewModel
 
     public bool HasProblem => Problem is not null;
 
-    /// <summary>What an outcome without a named problem still means (DESIGN.md §10.4): "deliberately left in
+    /// <summary>What an outcome without a named problem still means: "deliberately left in
     /// place" must never read as "moved".</summary>
     public string? Detail { get; }
 
     public bool HasDetail => !string.IsNullOrEmpty(Detail);
 
-    /// <summary>This move's own result when a later undo has been recorded; null until then
-    /// (DESIGN.md §10.3).</summary>
+    /// <summary>This move's own result when a later undo has been recorded; null until then.</summary>
     public StatusLabel? UndoState { get; }
 
     public bool HasUndo => UndoState is not null;

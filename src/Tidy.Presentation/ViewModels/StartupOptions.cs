@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace Tidy.Presentation.ViewModels;
 
-/// <summary>The only startup convention Tidy supports (ADR-014 §D7): one machine path, optional.</summary>
+/// <summary>The only startup convention Tidy supports: one machine path, optional.</summary>
 public sealed record StartupOptions(string? Folder = null)
 {
     public static StartupOptions Default { get; } = new();

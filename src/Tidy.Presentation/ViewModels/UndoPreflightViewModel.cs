@@ -17,10 +17,10 @@ using Tidy.Presentation.Services;
 namespace Tidy.Presentation.ViewModels;
 
 /// <summary>What Undo would do, derived from the journal and the disk: the preview predicts the same rule the
-/// write path rechecks, and names what is not part of it (DESIGN.md §8.4, §9.2).</summary>
+/// write path rechecks, and names what is not part of it.</summary>
 /// <remarks>
 /// Both probes are run once, when the preview opens: disk results are advisory snapshots, never authority at
-/// the moment of the move (DESIGN.md §11.9), and re-probing at Confirm would only repeat the question.
+/// the moment of the move, and re-probing at Confirm would only repeat the question.
 /// </remarks>
 public sealed class UndoPreflightViewModel
 {
@@ -123,7 +123,7 @@ public sealed class UndoPreflightViewModel
     public string ConfirmButtonText { get; }
 
     /// <summary>What this preview names but excludes — an interrupted move is recovery's question, not a
-    /// guess this preview is allowed to make (DESIGN.md §10.3). Null when nothing is excluded.</summary>
+    /// guess this preview is allowed to make. Null when nothing is excluded.</summary>
     public string? NotIncludedText { get; }
 
     /// <summary>An optional note shown with the preview; null when there is none.</summary>
@@ -163,7 +163,7 @@ public sealed class UndoPreflightViewModel
             // never moved, already back or a candidate.
             if (IsUnsettled(entry))
             {
-                // "settle interrupted entries before relying on a preview" (ADR-003 §D3): Tidy does not
+                // "settle interrupted entries before relying on a preview": Tidy does not
                 // guess the outcome of a move it never recorded, and does not invent a recovery action here.
                 unknown++;
                 continue;
@@ -263,7 +263,7 @@ public sealed class UndoPreflightViewModel
         OperationRecord record, ValueFormat format, string? note = null) =>
         Create(record, new UncheckedProbe(), format, note);
 
-    /// <summary>No access is asked for the record itself (DESIGN.md §6.5); Unknown is never reported as Absent.</summary>
+    /// <summary>No access is asked for the record itself; Unknown is never reported as Absent.</summary>
     private sealed class UncheckedProbe : IPathProbe
     {
         /// <summary>
