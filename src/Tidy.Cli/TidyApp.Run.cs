@@ -161,7 +161,7 @@ internal static partial class TidyApp
                 new ScanRequest(options.Target!) { Options = options.TidyOptions },
                 null, cancellationToken);
             await Write(result, () => human.Scan(result));
-            // Any folder status other than Ready gives exit 3, after the result has been printed.
+            // Any folder status other than Ok gives exit 3, after the result has been printed.
             return result.Status == FolderStatus.Ok ? ExitCodes.Success : ExitCodes.CouldNotStart;
         }
 
@@ -385,7 +385,7 @@ internal static partial class TidyApp
             var result = await engine.GetHistoryAsync(
                 new HistoryRequest { OperationId = options.Target }, cancellationToken);
             await Write(result, () => human.Show(result));
-            // Any status other than OperationFound gives exit 3.
+            // Any status other than Ok gives exit 3.
             return result.Status == JournalStatus.Ok
                 ? ExitCodes.Success
                 : ExitCodes.CouldNotStart;

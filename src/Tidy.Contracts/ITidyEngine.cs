@@ -6,11 +6,11 @@ using Tidy.Contracts;
 namespace Tidy.Contracts;
 
 /// <summary>
-/// Scan, plan, require, undo, history, and recovery operations.
+/// Scan, plan, apply, undo, history, and recovery operations.
 /// </summary>
 /// <remarks>
 /// Each function returns results in the same order it accepted its inputs, so a result can be paired with the operation that produced it.
-/// Require and Undo operations are performed one at a time. Undo runs the UI's queue one operation at a time.
+/// Apply and Undo operations are performed one at a time. Undo runs the UI's queue one operation at a time.
 /// A user action that ends all current operations must also stop any Undo that is in progress; see the operation lifecycle.
 /// Recovery for an operation in progress may process only a subset of the operations listed earlier in the operation journal if
 /// progress is interrupted when the app stops. The recovered operation journal is the source of truth.

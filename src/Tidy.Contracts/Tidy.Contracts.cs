@@ -25,7 +25,7 @@ public sealed record FileRecord
     public required string Path { get; init; }
     public required EntryKind Kind { get; init; }
 
-    // Available for files only; null for folders and precious entries.
+    // Available for files only; null for folders and special entries.
     public long? SizeBytes { get; init; }
     /// <summary>
     /// FileIdentity holds SizeBytes and LastWriteUtc as non-nullable values, so an identity can
@@ -44,7 +44,7 @@ public sealed record FileRecord
     public bool IsSystem { get; init; }
     public bool IsReadOnly { get; init; }
 
-    // Null for precious, folders, and symbolic links.
+    // Null for special entries, folders, and symbolic links.
     public FileIdentity? Identity { get; init; }
 
     // Present even when Skipped is true; preserves file type category and explains the route.
@@ -327,7 +327,7 @@ public enum TidyStage
 }
 
 /// <summary>
-/// Reason a require step is refused.
+/// Reason an apply step is refused.
 /// </summary>
 // Example: the plan is stale, the folder is not on the approval list, or another operation is already underway.
 public enum RejectionReason

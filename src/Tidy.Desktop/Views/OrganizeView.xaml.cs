@@ -145,7 +145,7 @@ public partial class OrganizeView : UserControl
                 return;
             }
 
-            // Leaving the confirmation while still in Preview returns focus to Apply; if Apply
+            // Leaving the confirmation while still in Review returns focus to Apply; if Apply
             // cannot take focus, the general rules below decide.
             if (confirmationChanged && _viewModel.State == OrganizeState.Review && TryFocus(ApplyButton))
             {
