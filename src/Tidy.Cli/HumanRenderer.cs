@@ -19,13 +19,13 @@ namespace Tidy.Cli;
 /// </summary>
 internal sealed class HumanRenderer
 {
-    private readonly TextWriter Output;
-    private readonly TimeZoneInfo TimeZone;
+    private readonly TextWriter _output;
+    private readonly TimeZoneInfo _timeZone;
 
     public HumanRenderer(TextWriter output, TimeZoneInfo timeZone)
     {
-        Output = output;
-        TimeZone = timeZone;
+        _output = output;
+        _timeZone = timeZone;
     }
 
     /// <summary>
@@ -34,18 +34,18 @@ internal sealed class HumanRenderer
     /// </summary>
     private static string E(string text, int maximum = 260) => DisplayText.Escape(text, maximum);
 
-    private void Line(string text = "") => Output.WriteLine(text);
+    private void Line(string text = "") => _output.WriteLine(text);
 
     private string Time(DateTimeOffset utc)
     {
         // Invariant culture keeps the yyyy-MM-dd HH:mm:ss shape the same in every locale, and the
         // zone offset itself is not printed.
-        return TimeZoneInfo.ConvertTime(utc, TimeZone).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+        return TimeZoneInfo.ConvertTime(utc, _timeZone).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
     }
 
     internal void Scan(ScanResult result)
     {
-        // For any status other than Available, Items is not listed; only the requested path, the
+        // For any status other than Ok, Items is not listed; only the requested path, the
         // status and the detail are printed.
         if (result.Status != FolderStatus.Ok)
         {
@@ -189,7 +189,7 @@ internal sealed class HumanRenderer
     }
 
     /// <summary>
-    /// Apply and undo share this listing. The undo flag changes only the wording of Done, and
+    /// Apply and undo share this listing. The undo flag changes only the wording of Succeeded, and
     /// states with no phrase print as their enum name. A blank line follows only when something was
     /// listed.
     /// </summary>
@@ -277,7 +277,7 @@ internal sealed class HumanRenderer
         string undo = entry.UndoState is null ? string.Empty : $"; undo: {entry.UndoState}";
         Line($"  {E(entry.MoveId, 20)}  {entry.State}{undo}  {E(entry.SourcePath)}  ->  {E(entry.DestinationPath)}");
         if (entry.Detail is not null) Line($"           {entry.Detail}");
-        // The undo detail is printed only when the undo did not end as Done.
+        // The undo detail is printed only when the undo did not end as Succeeded.
         if (entry.UndoDetail is not null && entry.UndoState != MoveState.Succeeded)
         {
             Line($"           {entry.UndoDetail}");

@@ -63,8 +63,8 @@ public sealed class RecoveryResultViewModel
         // Each tally walks Reconciled separately, so a move in any state other than these three
         // still counts toward the total but appears in none of the three figures.
         int had = result.Reconciled.Count(move => move.State is MoveState.ReconciledMoved);
-        int had_not = result.Reconciled.Count(move => move.State is MoveState.ReconciledNotMoved);
-        int in_neither = result.Reconciled.Count(move => move.State is MoveState.ReconciledMissing);
+        int hadNot = result.Reconciled.Count(move => move.State is MoveState.ReconciledNotMoved);
+        int inNeither = result.Reconciled.Count(move => move.State is MoveState.ReconciledMissing);
 
         // With no reconciled moves the counts line is null rather than a sentence of zeros;
         // otherwise three moves with two ReconciledMoved and one ReconciledNotMoved report 2 had happened, 1 had
@@ -74,8 +74,8 @@ public sealed class RecoveryResultViewModel
             : format.Count(result.Reconciled.Count, "interrupted step", "interrupted steps")
             + " settled: "
             + format.Number(had) + " had happened, "
-            + format.Number(had_not) + " had not, "
-            + format.Number(in_neither) + " found in neither place. "
+            + format.Number(hadNot) + " had not, "
+            + format.Number(inNeither) + " found in neither place. "
             + "Checking moves no files; each file's result is in its operation below.";
 
         return new RecoveryResultViewModel(
