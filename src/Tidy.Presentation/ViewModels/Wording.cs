@@ -164,7 +164,7 @@ public static class Wording
     /// <summary>The label and severity for what was done with one file.</summary>
     public static StatusLabel MoveStateLabel(MoveState state, bool undo = false) => state switch
     {
-        MoveState.NotAttempted => new(undo ? "Not attempted" : "Not attempted", Tone.Neutral),
+        MoveState.NotAttempted => new("Not attempted", Tone.Neutral),
         MoveState.Started => new("Outcome not known yet", Tone.Info),
         MoveState.Succeeded => new(undo ? "Moved back" : "Moved", Tone.Success),
         MoveState.Failed => new(undo ? "Not moved back" : "Not moved", Tone.Warning),
